@@ -1,0 +1,6 @@
+namespace TheIsleOverlay.App;
+
+/// <summary>
+/// The actual launcher session reference.
+/// </summary>
+public sealed record LauncherAuthToken(string AccessToken, DateTimeOffset ExpiresAt, LauncherUser User);
