@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 namespace TheIsleOverlay.App;
 internal sealed record ModuleScan(bool Complete,IReadOnlyList<LoadedModuleEvidence> Modules);
 internal sealed class LauncherModuleMonitor:ILauncherModuleMonitor{internal const string Target="theisleclient-win64-shipping.exe";readonly Func<CancellationToken,ModuleScan> _collect;long _lastScan;readonly ExecutableIdentityInspector _inspector=new();readonly HashSet<string> _acknowledged=new(StringComparer.OrdinalIgnoreCase);ModuleScan _snapshot=new(false,[]);string _policy="";

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using TheIsleOverlay.Core;
+using TheIsleOverlay.LocalTelemetry;
 
 namespace TheIsleOverlay.App;
 
@@ -156,7 +157,7 @@ public sealed class MumbleLinkPublisher : IDisposable
         if (CanPublishRealPosition(now)
             && _continuity.Location is { } location)
         {
-            DalrivikMumbleLinkFrame.Write(
+            MumbleLinkFrame.Write(
                 _frame,
                 NextTick(),
                 location,
@@ -166,7 +167,7 @@ public sealed class MumbleLinkPublisher : IDisposable
         }
         else if (!string.IsNullOrWhiteSpace(_contextKey))
         {
-            DalrivikMumbleLinkFrame.Write(
+            MumbleLinkFrame.Write(
                 _frame,
                 NextTick(),
                 _continuity.QuarantineLocation(_identity),
@@ -176,7 +177,7 @@ public sealed class MumbleLinkPublisher : IDisposable
         }
         else
         {
-            DalrivikMumbleLinkFrame.WriteDisconnected(_frame, NextTick());
+            MumbleLinkFrame.WriteDisconnected(_frame, NextTick());
         }
 
         _view.WriteArray(0, _frame, 0, _frame.Length);

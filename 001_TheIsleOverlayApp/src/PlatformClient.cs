@@ -90,7 +90,7 @@ public sealed class PlatformClient : IDisposable, ILauncherSecurityTransport
         return builder.Uri;
     }
 
-    public async Task<LauncherProfile> ExchangeCodeAsync(string code, string verifier, string deviceId, CancellationToken cancellationToken)
+    public async Task<LauncherAuthToken> ExchangeCodeAsync(string code, string verifier, string deviceId, CancellationToken cancellationToken)
     {
         // The device id is accepted but not sent in the exchange body.
         _ = deviceId;
@@ -110,7 +110,7 @@ public sealed class PlatformClient : IDisposable, ILauncherSecurityTransport
         _cachedStatusUser = ParseUser(root);
         // The seven-day expiry is computed locally from the current clock, not read from the
         // response.
-        return new LauncherProfile(_cachedStatusUser, DateTimeOffset.UtcNow.AddDays(7), token);
+        return new LauncherAuthToken(token, DateTimeOffset.UtcNow.AddDays(7), _cachedStatusUser);
     }
 
     public async Task<LauncherMe> GetMeAsync(CancellationToken cancellationToken = default)

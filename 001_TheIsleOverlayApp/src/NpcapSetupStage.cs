@@ -1,0 +1,10 @@
+namespace TheIsleOverlay.App;
+
+/// <summary>The Npcap setup steps shown in the setup window.</summary>
+public enum NpcapSetupStage
+{
+    Downloading,
+    Verifying,
+    Installing,
+    Checking,
+}
