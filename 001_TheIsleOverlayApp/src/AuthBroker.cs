@@ -34,8 +34,9 @@ internal sealed class AuthBroker : IDisposable
     }
 
     /// <summary>
-    /// Raised on a background thread with each authorization URL. One that arrives before anyone
-    /// listens (the URL this copy was started with) is kept and handed to the first subscriber.
+    /// Raised on the pipe's background thread with each authorization URL. One that arrives before
+    /// anyone listens (the URL this copy was started with) is kept and handed to the first
+    /// subscriber as it subscribes.
     /// </summary>
     public event Action<string>? AuthorizationReceived
     {

@@ -171,9 +171,6 @@ public partial class HomeWindow : Window, IComponentConnector
             case 14: SteamSidebarAvatar = (Image)target; break;
             case 15: SteamSidebarName = (TextBlock)target; break;
             case 16: SteamSidebarId = (TextBlock)target; break;
-            // 17 (Discord link), 43 (join team) and 50 (copy team code) have no field; their
-            // Click handlers belong to the sign-in and team pages.
-            case 17: break;
             case 18: PageTitle = (TextBlock)target; break;
             case 19: OverlayStatusDot = (Ellipse)target; break;
             case 20: OverlayProcessStatus = (TextBlock)target; break;
@@ -199,14 +196,12 @@ public partial class HomeWindow : Window, IComponentConnector
             case 40: TeamCodeInput = (TextBox)target; break;
             case 41: TeamPasswordInput = (PasswordBox)target; break;
             case 42: TeamPasswordPlaceholder = (TextBlock)target; break;
-            case 43: break;
             case 44: ShowTeammatesOnMinimapCheck = (CheckBox)target; break;
             case 45: CreateTeamPasswordInput = (PasswordBox)target; break;
             case 46: CreateTeamPasswordPlaceholder = (TextBlock)target; break;
             case 47: CreateTeamButton = (Button)target; break;
             case 48: TeamCreatedCard = (Border)target; break;
             case 49: CreatedTeamCodeText = (TextBlock)target; break;
-            case 50: break;
             case 51: TeamMembersCard = (Border)target; break;
             case 52: TeamMemberCount = (TextBlock)target; break;
             case 53: LeaveTeamButton = (Button)target; break;
@@ -264,6 +259,12 @@ public partial class HomeWindow : Window, IComponentConnector
             // The builder wires this button's Click itself, to OpenLauncherFolder.
             case 94: OpenLauncherFolderButton = (Button)target; break;
             case 95: CheckLauncherUpdateButton = (Button)target; break;
+            // No field: 17 the Discord link, 43 join team, 50 copy team code. Their clicks belong
+            // to the account and team pages.
+            case 17:
+            case 43:
+            case 50:
+                break;
         }
     }
 

@@ -112,21 +112,22 @@ public partial class MainWindow : Window, IComponentConnector
             case 23: CoordinatePanel = (Border)target; break;
             case 24: DestinationXInput = (TextBox)target; break;
             case 25: DestinationYInput = (TextBox)target; break;
-            // The toolbar buttons (26 mark coordinates, 28/29 zoom, 30 save, 33-37 map tools) have
-            // no field; 28 and 29 arrive three times, once per toolbar, and each copy gets the
-            // same handler when the map's behaviour is added.
-            case 26: break;
             case 27: EditPanel = (Border)target; break;
-            case 28: break;
-            case 29: break;
-            case 30: break;
             case 31: EditHint = (Border)target; break;
             case 32: EditHintText = (TextBlock)target; break;
-            case 33: break;
-            case 34: break;
-            case 35: break;
-            case 36: break;
-            case 37: break;
+            // Toolbar buttons with no field: 26 mark coordinates, 28/29 zoom, 30 save, 33-37 the
+            // large-map tools. 28 and 29 arrive three times (minimap, large-map toolbar, edit
+            // panel), so whatever one id gets, every copy of that button gets.
+            case 26:
+            case 28:
+            case 29:
+            case 30:
+            case 33:
+            case 34:
+            case 35:
+            case 36:
+            case 37:
+                break;
         }
     }
 

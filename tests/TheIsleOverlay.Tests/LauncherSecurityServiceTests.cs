@@ -1,6 +1,5 @@
 using System.Reflection;
 using TheIsleOverlay.App;
-using Xunit;
 
 namespace TheIsleOverlay.Tests;
 
