@@ -19,9 +19,9 @@ internal static class DalrivikEnginePack
     // The timeout covers the whole pack download (a Node runtime is tens of megabytes).
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(10) };
 
-    // No settings store exists yet, so the pack is asked for at the default API server.
+    // The pack is asked for at the API server the settings point at.
     internal static Task EnsureLatestAsync(CancellationToken cancellationToken) =>
-        EnsureLatestAsync(new MonsterSettings().ApiBaseUrl, cancellationToken);
+        EnsureLatestAsync(new MonsterSettingsStore().Load().ApiBaseUrl, cancellationToken);
 
     internal static async Task EnsureLatestAsync(string apiBaseUrl, CancellationToken cancellationToken)
     {
