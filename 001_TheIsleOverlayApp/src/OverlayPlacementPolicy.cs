@@ -40,7 +40,7 @@ internal static class OverlayPlacementPolicy
             if (!overlap.IsEmpty && overlap.Width >= visibleWidth && overlap.Height >= visibleHeight) return window;
         }
 
-        var target = MonitorFor(window, monitors);
+        var target = PrimeHudPlacementPolicy.MonitorFor(window, monitors);
         var x = Math.Clamp(window.X, target.Left - window.Width + visibleWidth, target.Right - visibleWidth);
         var y = Math.Clamp(window.Y, target.Top - window.Height + visibleHeight, target.Bottom - visibleHeight);
         return new Rect(x, y, window.Width, window.Height);
@@ -61,22 +61,5 @@ internal static class OverlayPlacementPolicy
             return true;
         }, 0);
         return monitors.Count > 0 ? monitors : [SystemParameters.WorkArea];
-    }
-
-    /// <summary>Same lookup as PrimeHudPlacementPolicy: the monitor holding the centre, else the nearest.</summary>
-    private static Rect MonitorFor(Rect window, IReadOnlyList<Rect> monitors)
-    {
-        var centre = new Point(window.Left + window.Width / 2, window.Top + window.Height / 2);
-        var best = monitors[0];
-        var bestDistance = double.MaxValue;
-        foreach (var monitor in monitors)
-        {
-            if (monitor.Contains(centre)) return monitor;
-            var dx = Math.Max(0, Math.Max(monitor.Left - centre.X, centre.X - monitor.Right));
-            var dy = Math.Max(0, Math.Max(monitor.Top - centre.Y, centre.Y - monitor.Bottom));
-            var distance = dx * dx + dy * dy;
-            if (distance < bestDistance) { bestDistance = distance; best = monitor; }
-        }
-        return best;
     }
 }

@@ -21,7 +21,7 @@ internal static class PrimeHudPlacementPolicy
         return new System.Windows.Point(x, y);
     }
 
-    private static System.Windows.Rect MonitorFor(System.Windows.Rect minimap, System.Collections.Generic.IReadOnlyList<System.Windows.Rect> monitors)
+    internal static System.Windows.Rect MonitorFor(System.Windows.Rect minimap, System.Collections.Generic.IReadOnlyList<System.Windows.Rect> monitors)
     {
         var centre = new System.Windows.Point(minimap.Left + minimap.Width / 2, minimap.Top + minimap.Height / 2);
         var best = System.Windows.Rect.Empty;
