@@ -168,7 +168,7 @@ public partial class HomeWindow : Window, IComponentConnector
             case 13:
                 ((Button)target).Click += NavigationButton_Click;
                 break;
-            case 14: SteamSidebarAvatar = (Image)target; break;
+            case 14: SteamSidebarAvatar = (Image)target; Loaded += Account_Loaded; Closed += Account_Closed; break;
             case 15: SteamSidebarName = (TextBlock)target; break;
             case 16: SteamSidebarId = (TextBlock)target; break;
             case 18: PageTitle = (TextBlock)target; break;
@@ -180,34 +180,36 @@ public partial class HomeWindow : Window, IComponentConnector
             case 24: SteamPersonaName = (TextBlock)target; break;
             case 25: SteamIdText = (TextBlock)target; break;
             case 26: SteamRoleText = (TextBlock)target; break;
-            case 27: SteamLoginButton = (Button)target; break;
-            case 28: LogoutSteamButton = (Button)target; break;
+            case 27: SteamLoginButton = (Button)target; SteamLoginButton.Click += SteamLoginButton_Click; break;
+            case 28: LogoutSteamButton = (Button)target; LogoutSteamButton.Click += LogoutSteamButton_Click; break;
             case 29: AccountStatus = (TextBlock)target; break;
             case 30: MapPage = (FrameworkElement)target; break;
-            case 31: OpenMapButton = (Button)target; break;
+            case 31: OpenMapButton = (Button)target; OpenMapButton.Click += OpenMapButton_Click; Loaded += Station_Loaded; break;
             case 32: OverlayLoadingProgress = (ProgressBar)target; break;
-            case 33: EditOverlayButton = (Button)target; break;
-            case 34: ShowMapCheck = (CheckBox)target; break;
-            case 35: ShowHealthHudCheck = (CheckBox)target; break;
-            case 36: ShowKillFeedCheck = (CheckBox)target; break;
-            case 37: ShowDamageCheck = (CheckBox)target; break;
-            case 38: HealthHudModeInput = (ComboBox)target; break;
+            case 33: EditOverlayButton = (Button)target; EditOverlayButton.Click += EditOverlayButton_Click; break;
+            case 34: ShowMapCheck = (CheckBox)target; ShowMapCheck.Click += HudToggle_Click; break;
+            case 35: ShowHealthHudCheck = (CheckBox)target; ShowHealthHudCheck.Click += HudToggle_Click; break;
+            case 36: ShowKillFeedCheck = (CheckBox)target; ShowKillFeedCheck.Click += HudToggle_Click; break;
+            case 37: ShowDamageCheck = (CheckBox)target; ShowDamageCheck.Click += HudToggle_Click; break;
+            case 38: HealthHudModeInput = (ComboBox)target; HealthHudModeInput.SelectionChanged += HealthHudModeInput_SelectionChanged; break;
             case 39: TeamPage = (FrameworkElement)target; break;
-            case 40: TeamCodeInput = (TextBox)target; break;
-            case 41: TeamPasswordInput = (PasswordBox)target; break;
+            case 40: TeamCodeInput = (TextBox)target; Loaded += Team_Loaded; break;
+            case 41: TeamPasswordInput = (PasswordBox)target; TeamPasswordInput.PasswordChanged += TeamPasswordInput_PasswordChanged; break;
             case 42: TeamPasswordPlaceholder = (TextBlock)target; break;
-            case 44: ShowTeammatesOnMinimapCheck = (CheckBox)target; break;
-            case 45: CreateTeamPasswordInput = (PasswordBox)target; break;
+            case 43: ((Button)target).Click += JoinTeamButton_Click; break;
+            case 44: ShowTeammatesOnMinimapCheck = (CheckBox)target; ShowTeammatesOnMinimapCheck.Click += ShowTeammatesOnMinimapCheck_Click; break;
+            case 45: CreateTeamPasswordInput = (PasswordBox)target; CreateTeamPasswordInput.PasswordChanged += CreateTeamPasswordInput_PasswordChanged; break;
             case 46: CreateTeamPasswordPlaceholder = (TextBlock)target; break;
-            case 47: CreateTeamButton = (Button)target; break;
+            case 47: CreateTeamButton = (Button)target; CreateTeamButton.Click += CreateTeamButton_Click; break;
             case 48: TeamCreatedCard = (Border)target; break;
             case 49: CreatedTeamCodeText = (TextBlock)target; break;
+            case 50: ((Button)target).Click += CopyTeamCodeButton_Click; break;
             case 51: TeamMembersCard = (Border)target; break;
             case 52: TeamMemberCount = (TextBlock)target; break;
-            case 53: LeaveTeamButton = (Button)target; break;
+            case 53: LeaveTeamButton = (Button)target; LeaveTeamButton.Click += LeaveTeamButton_Click; break;
             case 54: TeamMembersList = (StackPanel)target; break;
             case 55: TeamNameInput = (TextBox)target; break;
-            case 56: SaveTeamNameButton = (Button)target; break;
+            case 56: SaveTeamNameButton = (Button)target; SaveTeamNameButton.Click += SaveTeamNameButton_Click; break;
             case 57: TeamStatus = (TextBlock)target; break;
             case 58: VoicePage = (FrameworkElement)target; break;
             case 59: JoinVoiceButton = (Button)target; break;
@@ -247,8 +249,8 @@ public partial class HomeWindow : Window, IComponentConnector
             case 82: LauncherUpdateProgressBar = (ProgressBar)target; break;
             case 83: LauncherUpdateStageText = (TextBlock)target; break;
             case 84: LauncherUpdatePercentText = (TextBlock)target; break;
-            case 85: LauncherUpdateDismissButton = (Button)target; break;
-            case 86: LaunchGameButton = (Button)target; break;
+            case 85: LauncherUpdateDismissButton = (Button)target; LauncherUpdateDismissButton.Click += LauncherUpdateDismissButton_Click; break;
+            case 86: LaunchGameButton = (Button)target; LaunchGameButton.Click += LaunchGameButton_Click; break;
             case 90:
                 AutoUpdateLauncherCheck = (CheckBox)target;
                 AutoUpdateLauncherCheck.Click += AutoUpdateLauncherCheck_Click;
@@ -258,13 +260,10 @@ public partial class HomeWindow : Window, IComponentConnector
             case 93: SettingsLauncherInstallPath = (TextBlock)target; break;
             // The builder wires this button's Click itself, to OpenLauncherFolder.
             case 94: OpenLauncherFolderButton = (Button)target; break;
-            case 95: CheckLauncherUpdateButton = (Button)target; break;
+            case 95: CheckLauncherUpdateButton = (Button)target; CheckLauncherUpdateButton.Click += CheckLauncherUpdateButton_Click; Loaded += Update_Loaded; break;
             // No field: 17 the Discord link, 43 join team, 50 copy team code. Their clicks belong
             // to the account and team pages.
-            case 17:
-            case 43:
-            case 50:
-                break;
+            case 17: ((Button)target).Click += DiscordLinkButton_Click; break;
         }
     }
 

@@ -87,7 +87,7 @@ public partial class MainWindow : Window, IComponentConnector
     {
         switch (connectionId)
         {
-            case 1: ((MainWindow)target).Closed += MainWindow_Closed; break;
+            case 1: ((MainWindow)target).Closed += MainWindow_Closed; ((MainWindow)target).SourceInitialized += Map_SourceInitialized; ((MainWindow)target).SourceInitialized += Combat_SourceInitialized; ((MainWindow)target).SourceInitialized += Hud_SourceInitialized; break;
             case 2: OverlayRoot = (Grid)target; break;
             case 3: MapOverlayLayer = (Grid)target; break;
             case 4: LargeMapBackdrop = (Border)target; break;
@@ -98,14 +98,14 @@ public partial class MainWindow : Window, IComponentConnector
             case 9: MapScale = (ScaleTransform)target; break;
             case 10: MapPan = (TranslateTransform)target; break;
             case 11: MapImage = (Image)target; break;
-            case 12: MapCanvas = (Canvas)target; break;
+            case 12: MapCanvas = (Canvas)target; MapCanvas.MouseWheel += MapCanvas_MouseWheel; MapCanvas.MouseDown += MapCanvas_MouseDown; MapCanvas.MouseMove += MapCanvas_MouseMove; MapCanvas.MouseUp += MapCanvas_MouseUp; break;
             case 13: RoutePath = (Polyline)target; break;
             case 14: TeamPingCanvas = (Canvas)target; break;
             case 15: PlayerOverlay = (Canvas)target; break;
             case 16: PlayerMarker = (Grid)target; break;
             case 17: HeadingTransform = (RotateTransform)target; break;
-            case 18: MoveGrip = (Thumb)target; break;
-            case 19: ResizeGrip = (Thumb)target; break;
+            case 18: MoveGrip = (Thumb)target; MoveGrip.DragDelta += MoveGrip_DragDelta; MoveGrip.DragCompleted += MoveGrip_DragCompleted; break;
+            case 19: ResizeGrip = (Thumb)target; ResizeGrip.DragDelta += ResizeGrip_DragDelta; break;
             case 20: LargeMapStatus = (Border)target; break;
             case 21: LargeMapStatusText = (TextBlock)target; break;
             case 22: LargeMapHelp = (Border)target; break;
@@ -118,15 +118,15 @@ public partial class MainWindow : Window, IComponentConnector
             // Toolbar buttons with no field: 26 mark coordinates, 28/29 zoom, 30 save, 33-37 the
             // large-map tools. 28 and 29 arrive three times (minimap, large-map toolbar, edit
             // panel), so whatever one id gets, every copy of that button gets.
-            case 26:
-            case 28:
-            case 29:
-            case 30:
-            case 33:
-            case 34:
-            case 35:
-            case 36:
-            case 37:
+            case 26: ((Button)target).Click += MarkCoordinates_Click; break;
+            case 28: ((Button)target).Click += MapZoomIn_Click; break;
+            case 29: ((Button)target).Click += MapZoomOut_Click; break;
+            case 30: ((Button)target).Click += SaveHud_Click; break;
+            case 33: ((Button)target).Click += MapCoordinates_Click; break;
+            case 34: ((Button)target).Click += ClearWaypoints_Click; break;
+            case 35: ((Button)target).Click += MyLocation_Click; break;
+            case 36: ((Button)target).Click += CloseMap_Click; break;
+            case 37: ((Button)target).Click += PrimeZones_Click;
                 break;
         }
     }

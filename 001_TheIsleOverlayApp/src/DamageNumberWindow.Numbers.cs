@@ -1,0 +1,81 @@
+using System.Globalization;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+
+namespace TheIsleOverlay.App;
+
+/// <summary>
+/// A click-through strip over the middle of the screen, where the own creature stands in the
+/// game's third-person view; each hit rises from its bottom and fades out.
+/// </summary>
+public partial class DamageNumberWindow
+{
+    private const double SurfaceWidth = 240;
+    private const double SurfaceHeight = 200;
+    private const int GwlExStyle = -20;
+    private const int WsExTransparent = 0x20;
+    private const int WsExNoActivate = 0x08000000;
+    private static readonly TimeSpan Lifetime = TimeSpan.FromMilliseconds(1100);
+
+    private readonly Canvas _surface = new() { Width = SurfaceWidth, Height = SurfaceHeight };
+    private int _lane;
+
+    public DamageNumberWindow()
+    {
+        DalrivikUi.Install(this, true);
+        Width = SurfaceWidth;
+        Height = SurfaceHeight;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        ShowActivated = false;
+        Focusable = false;
+        IsHitTestVisible = false;
+        Content = _surface;
+        SourceInitialized += (_, _) => ApplyClickThrough();
+    }
+
+    internal void AddDamage(double value)
+    {
+        var number = new TextBlock
+        {
+            Text = Math.Round(value).ToString("0", CultureInfo.InvariantCulture),
+            FontSize = 24,
+            FontWeight = FontWeights.Bold,
+            Foreground = DalrivikUi.Brush("#F5D061"),
+        };
+        // Five lanes side by side, so a burst of hits does not print every number on one spot.
+        Canvas.SetLeft(number, SurfaceWidth / 2 - 20 + ((_lane++ % 5) - 2) * 28);
+        Canvas.SetTop(number, SurfaceHeight - 40);
+        _surface.Children.Add(number);
+
+        var rise = new DoubleAnimation(SurfaceHeight - 40, 20, Lifetime)
+        {
+            EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+        };
+        // Fully visible for the first third, then fades while it keeps rising.
+        var fade = new DoubleAnimation(1, 0, Lifetime - Lifetime / 3) { BeginTime = Lifetime / 3 };
+        fade.Completed += (_, _) => _surface.Children.Remove(number);
+        number.BeginAnimation(Canvas.TopProperty, rise);
+        number.BeginAnimation(OpacityProperty, fade);
+    }
+
+    private void ApplyClickThrough()
+    {
+        var handle = new WindowInteropHelper(this).Handle;
+        if (handle == IntPtr.Zero)
+        {
+            return;
+        }
+
+        var style = GetWindowLong(handle, GwlExStyle);
+        SetWindowLong(handle, GwlExStyle, style | WsExTransparent | WsExNoActivate);
+    }
+
+    [DllImport("user32.dll")]
+    private static extern int GetWindowLong(nint window, int index);
+
+    [DllImport("user32.dll")]
+    private static extern int SetWindowLong(nint window, int index, int value);
+}
