@@ -2,9 +2,11 @@
 // here. It serves the HTTP endpoints the launcher and the overlay call from in-memory state that
 // lasts as long as the process. There is no Steam: sign-in is a form asking for a Steam id and a
 // display name. Game-side data is set through POST /stub/game/{steamId} (a body shaped like
-// hud/state's position, dino, prime, world and boss), the map's contents through POST /stub/map.
+// hud/state's position, dino, prime, world and boss), the map's contents through POST /stub/map,
+// and POST /stub/combat/{steamId} sends its body as one message on that player's combat sockets.
 // Settings, as --Name value or an environment variable Name: VoiceUrl, DiscordUrl, ModEnginePack
-// (a pack file or an engine folder; the pack is offered only when one is given).
+// (a pack file or an engine folder; the pack is offered only when one is given), UpdateInstaller
+// and UpdateVersion (the launcher update is offered only when both are given).
 using System.Net;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -22,6 +24,10 @@ var voiceUrl = app.Configuration["VoiceUrl"];
 var voiceConfigured = !string.IsNullOrWhiteSpace(voiceUrl);
 var discordUrl = app.Configuration["DiscordUrl"];
 var enginePack = EnginePack.Load(app.Configuration["ModEnginePack"]);
+var updateVersion = app.Configuration["UpdateVersion"];
+// Read once like the pack, so the offered SHA-256 always matches the installer served.
+var update = string.IsNullOrWhiteSpace(updateVersion) ? null : EnginePack.Load(app.Configuration["UpdateInstaller"]);
+var combat = new CombatChannel();
 var steamIdPattern = new Regex("^[0-9]{17}$");
 
 // BackendClient throws on a body that is not JSON, so framework errors get the envelope too.
@@ -31,6 +37,7 @@ app.UseStatusCodePages(context =>
     var phrase = ReasonPhrases.GetReasonPhrase(context.HttpContext.Response.StatusCode);
     return ApiError.Write(context.HttpContext, phrase.ToUpperInvariant().Replace(' ', '_'), phrase);
 });
+app.UseWebSockets();
 
 app.MapGet("api/auth/steam", (string? state, string? challenge) => SignInPage(state, challenge, null));
 app.MapPost("api/auth/steam", async (HttpRequest request) =>
@@ -50,9 +57,11 @@ app.MapPost("api/auth/launcher/exchange", (ExchangeRequest body) =>
     accounts.Exchange(body.Code ?? string.Empty, body.Verifier ?? string.Empty) is { } session
         ? Results.Json(new { token = session.Token, user = session.User.ToJson() })
         : ApiError.Result(StatusCodes.Status400BadRequest, "AUTH_CODE_INVALID", "The sign-in code is unknown, spent or expired, or the verifier does not match."));
-app.MapPost("api/auth/logout", (HttpContext context) =>
+app.MapPost("api/auth/logout", async (HttpContext context) =>
 {
+    var user = accounts.Authenticate(context);
     accounts.Logout(context);
+    if (user is not null) await combat.Close(user.SteamId);
     return Results.Json(new { success = true });
 });
 
@@ -65,6 +74,14 @@ api.MapGet("launcher/mod-engine", () => enginePack is null
 if (enginePack is not null)
 {
     api.MapGet("launcher/mod-engine/pack", () => Results.Bytes(enginePack.Bytes, "application/zip", "dalrivik-engine.pack"));
+}
+// LauncherUpdater asks without a token; a 404 leaves the running launcher current.
+api.MapGet("launcher/update", () => update is null
+    ? ApiError.Result(StatusCodes.Status404NotFound, "NOT_FOUND", "No launcher update is offered.")
+    : Results.Json(new { version = updateVersion, url = "api/v1/launcher/update/installer", sha256 = update.Sha256 }));
+if (update is not null)
+{
+    api.MapGet("launcher/update/installer", () => Results.Bytes(update.Bytes, "application/octet-stream", "VNArenaLauncherSetup.exe"));
 }
 
 var signedIn = api.MapGroup(string.Empty).AddEndpointFilter(async (context, next) =>
@@ -136,6 +153,13 @@ signedIn.MapGet("launcher/config", () => Results.Json(new
         radiusMeters = HudDocuments.VoiceRadiusMeters
     }
 }));
+signedIn.MapGet("launcher/combat/ws", async (HttpContext context) =>
+{
+    if (!context.WebSockets.IsWebSocketRequest) return Results.BadRequest();
+    using var socket = await context.WebSockets.AcceptWebSocketAsync();
+    await combat.Hold(Me(context).SteamId, socket, context.RequestAborted);
+    return Results.Empty;
+});
 signedIn.MapGet("map/regions", () => Results.Json(game.Map(DateTimeOffset.UtcNow)));
 signedIn.MapPost("security/session", (HttpContext context, SecuritySessionRequest body) => security.Begin(Me(context), body));
 signedIn.MapPost("security/violation", (HttpContext context, SecurityViolationRequest body) => security.Report(Me(context), body));
@@ -150,6 +174,12 @@ app.MapPost("stub/map", (JsonObject body) =>
 {
     game.SetMap(body);
     return Results.Json(new { success = true });
+});
+// The body goes out as it came, so messages the overlay skips can be tried too.
+app.MapPost("stub/combat/{steamId}", async (string steamId, HttpRequest request) =>
+{
+    using var reader = new StreamReader(request.Body);
+    return Results.Json(new { success = true, sent = await combat.Send(steamId, await reader.ReadToEndAsync()) });
 });
 
 app.Run();
