@@ -212,17 +212,17 @@ public partial class HomeWindow : Window, IComponentConnector
             case 56: SaveTeamNameButton = (Button)target; SaveTeamNameButton.Click += SaveTeamNameButton_Click; break;
             case 57: TeamStatus = (TextBlock)target; break;
             case 58: VoicePage = (FrameworkElement)target; break;
-            case 59: JoinVoiceButton = (Button)target; break;
+            case 59: JoinVoiceButton = (Button)target; JoinVoiceButton.Click += JoinVoiceButton_Click; Loaded += Voice_Loaded; Closed += Voice_Closed; break;
             case 60: MumbleBridgeStatus = (TextBlock)target; break;
-            case 61: VoiceInputDeviceInput = (ComboBox)target; break;
-            case 62: VoiceOutputDeviceInput = (ComboBox)target; break;
-            case 63: PttModeRadio = (RadioButton)target; break;
-            case 64: ContinuousModeRadio = (RadioButton)target; break;
-            case 65: MutedModeRadio = (RadioButton)target; break;
-            case 66: ShowVoiceHudCheck = (CheckBox)target; break;
-            case 67: VoicePttHotkeyInput = (HotkeyCaptureBox)target; break;
-            case 68: VoiceContinuousHotkeyInput = (HotkeyCaptureBox)target; break;
-            case 69: VoiceMuteHotkeyInput = (HotkeyCaptureBox)target; break;
+            case 61: VoiceInputDeviceInput = (ComboBox)target; VoiceInputDeviceInput.SelectionChanged += VoiceDevice_SelectionChanged; break;
+            case 62: VoiceOutputDeviceInput = (ComboBox)target; VoiceOutputDeviceInput.SelectionChanged += VoiceDevice_SelectionChanged; break;
+            case 63: PttModeRadio = (RadioButton)target; PttModeRadio.Click += VoiceModeRadio_Click; break;
+            case 64: ContinuousModeRadio = (RadioButton)target; ContinuousModeRadio.Click += VoiceModeRadio_Click; break;
+            case 65: MutedModeRadio = (RadioButton)target; MutedModeRadio.Click += VoiceModeRadio_Click; break;
+            case 66: ShowVoiceHudCheck = (CheckBox)target; ShowVoiceHudCheck.Click += ShowVoiceHudCheck_Click; break;
+            case 67: VoicePttHotkeyInput = (HotkeyCaptureBox)target; VoicePttHotkeyInput.TextChanged += VoiceHotkeyInput_TextChanged; break;
+            case 68: VoiceContinuousHotkeyInput = (HotkeyCaptureBox)target; VoiceContinuousHotkeyInput.TextChanged += VoiceHotkeyInput_TextChanged; break;
+            case 69: VoiceMuteHotkeyInput = (HotkeyCaptureBox)target; VoiceMuteHotkeyInput.TextChanged += VoiceHotkeyInput_TextChanged; break;
             case 70: SettingsPage = (FrameworkElement)target; break;
             case 71: SecurityMonitorStatus = (TextBlock)target; break;
             case 72:

@@ -87,7 +87,7 @@ public partial class MainWindow : Window, IComponentConnector
     {
         switch (connectionId)
         {
-            case 1: ((MainWindow)target).Closed += MainWindow_Closed; ((MainWindow)target).SourceInitialized += Map_SourceInitialized; ((MainWindow)target).SourceInitialized += Combat_SourceInitialized; ((MainWindow)target).SourceInitialized += Hud_SourceInitialized; break;
+            case 1: ((MainWindow)target).Closed += MainWindow_Closed; ((MainWindow)target).SourceInitialized += Map_SourceInitialized; ((MainWindow)target).SourceInitialized += Combat_SourceInitialized; ((MainWindow)target).SourceInitialized += Hud_SourceInitialized; ((MainWindow)target).SourceInitialized += Voice_SourceInitialized; break;
             case 2: OverlayRoot = (Grid)target; break;
             case 3: MapOverlayLayer = (Grid)target; break;
             case 4: LargeMapBackdrop = (Border)target; break;

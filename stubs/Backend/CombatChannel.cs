@@ -1,3 +1,4 @@
+// Part of the stand-in for the project's API server (see Program.cs).
 using System.Net.WebSockets;
 using System.Text;
 

@@ -1,3 +1,4 @@
+// Part of the stand-in for the project's API server (see Program.cs).
 namespace TheIsleOverlay.StubBackend;
 
 // Request bodies as the launcher's clients send them (web JSON defaults, camelCase).

@@ -1,3 +1,4 @@
+// Part of the stand-in for the project's API server (see Program.cs).
 using System.Net;
 using System.Text.Encodings.Web;
 using System.Text.Json;

@@ -1,3 +1,4 @@
+// Part of the stand-in for the project's API server (see Program.cs).
 namespace TheIsleOverlay.StubBackend;
 
 /// <summary>A signed-in player as the stand-in's sign-in form named them.</summary>
