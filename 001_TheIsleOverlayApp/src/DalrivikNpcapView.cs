@@ -23,7 +23,7 @@ internal static class DalrivikNpcapView
         w.Heading = DalrivikUi.Dynamic(20);
         w.Heading.FontWeight = FontWeights.SemiBold;
         w.Heading.Margin = new Thickness(14, 0, 0, 0);
-        SetText(w.Heading, "CHƯA CÀI NPCAP");
+        DalrivikUi.SetText(w.Heading, "CHƯA CÀI NPCAP");
         root.Children.Add(DalrivikUi.Row(DalrivikUi.Logo(40), w.Heading));
 
         // The four steps share the width equally; the window dims the ones not reached yet.
@@ -38,11 +38,11 @@ internal static class DalrivikNpcapView
             steps.Children.Add(label);
             w.StepLabels[index] = label;
         }
-        SetText(w.StepLabels[0], "01  TẢI");
+        DalrivikUi.SetText(w.StepLabels[0], "01  TẢI");
         // The table has no entry for the verify step, so its two words are given here.
         DalrivikUi.SetText(w.StepLabels[1], "02  XÁC MINH", "02  VERIFY");
-        SetText(w.StepLabels[2], "03  CÀI");
-        SetText(w.StepLabels[3], "04  XONG");
+        DalrivikUi.SetText(w.StepLabels[2], "03  CÀI");
+        DalrivikUi.SetText(w.StepLabels[3], "04  XONG");
         root.Children.Add(steps);
 
         w.SetupProgress = DalrivikUi.Progress();
@@ -51,7 +51,7 @@ internal static class DalrivikNpcapView
 
         var status = DalrivikUi.Dynamic(13);
         status.Margin = new Thickness(0, 14, 0, 6);
-        SetText(status, "SẴN SÀNG CÀI ĐẶT");
+        DalrivikUi.SetText(status, "SẴN SÀNG CÀI ĐẶT");
         w.SetupStatusLabel = status;
         root.Children.Add(status);
         var detail = DalrivikUi.Dynamic(12);
@@ -74,12 +74,8 @@ internal static class DalrivikNpcapView
         w.Content = root;
     }
 
-    /// <summary>Shows a table entry (or a setup message) in the current language.</summary>
-    internal static void SetText(TextBlock block, string vietnamese) =>
-        DalrivikUi.SetText(block, LauncherLocalization.Text(vietnamese, "vi"), LauncherLocalization.Text(vietnamese, "en"));
-
     /// <summary>The kit's buttons without an icon hold their label as the content.</summary>
-    internal static void SetLabel(Button button, string vietnamese) => SetText((TextBlock)button.Content, vietnamese);
+    internal static void SetLabel(Button button, string vietnamese) => DalrivikUi.SetText((TextBlock)button.Content, vietnamese);
 
     private static Button Button(string vietnamese) =>
         DalrivikUi.Button(LauncherLocalization.Text(vietnamese, "vi"), LauncherLocalization.Text(vietnamese, "en"));

@@ -31,7 +31,7 @@ internal static class DalrivikUi
     private static readonly FontFamily IconFont = new("Segoe Fluent Icons, Segoe MDL2 Assets");
 
     /// <summary>
-    /// Every icon name the builders pass (gaps §5.5); an unknown name is a builder typo and throws
+    /// Every icon name the builders pass; an unknown name is a builder typo and throws
     /// where the element is made.
     /// </summary>
     private static readonly Dictionary<string, string> Glyphs = new(StringComparer.Ordinal)
@@ -156,6 +156,10 @@ internal static class DalrivikUi
         block.SetValue(TextPairProperty, new Bilingual(vi, en));
         block.Text = String(vi, en);
     }
+
+    /// <summary>An entry of the localisation table, named by its Vietnamese text, in both its languages.</summary>
+    public static void SetText(TextBlock block, string vietnamese) =>
+        SetText(block, LauncherLocalization.Text(vietnamese, "vi"), LauncherLocalization.Text(vietnamese, "en"));
 
     public static TextBlock Text(string vi, string en, double size, string color, FontWeight? weight = null)
     {

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
@@ -15,9 +14,6 @@ public partial class DamageNumberWindow
 {
     private const double SurfaceWidth = 240;
     private const double SurfaceHeight = 200;
-    private const int GwlExStyle = -20;
-    private const int WsExTransparent = 0x20;
-    private const int WsExNoActivate = 0x08000000;
     private static readonly TimeSpan Lifetime = TimeSpan.FromMilliseconds(1100);
 
     private readonly Canvas _surface = new() { Width = SurfaceWidth, Height = SurfaceHeight };
@@ -33,7 +29,7 @@ public partial class DamageNumberWindow
         Focusable = false;
         IsHitTestVisible = false;
         Content = _surface;
-        SourceInitialized += (_, _) => ApplyClickThrough();
+        SourceInitialized += (_, _) => OverlayMapNative.SetClickThrough(new WindowInteropHelper(this).Handle, true);
     }
 
     internal void AddDamage(double value)
@@ -60,22 +56,4 @@ public partial class DamageNumberWindow
         number.BeginAnimation(Canvas.TopProperty, rise);
         number.BeginAnimation(OpacityProperty, fade);
     }
-
-    private void ApplyClickThrough()
-    {
-        var handle = new WindowInteropHelper(this).Handle;
-        if (handle == IntPtr.Zero)
-        {
-            return;
-        }
-
-        var style = GetWindowLong(handle, GwlExStyle);
-        SetWindowLong(handle, GwlExStyle, style | WsExTransparent | WsExNoActivate);
-    }
-
-    [DllImport("user32.dll")]
-    private static extern int GetWindowLong(nint window, int index);
-
-    [DllImport("user32.dll")]
-    private static extern int SetWindowLong(nint window, int index, int value);
 }

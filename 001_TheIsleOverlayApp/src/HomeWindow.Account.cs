@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 
 namespace TheIsleOverlay.App;
@@ -52,7 +51,7 @@ public partial class HomeWindow
     private async void Account_Loaded(object sender, RoutedEventArgs e)
     {
         ShowSignedOut();
-        SetAccountText(SecurityMonitorStatus, "ANTICHEAT · ĐĂNG NHẬP ĐỂ ĐỒNG BỘ");
+        DalrivikUi.SetText(SecurityMonitorStatus, "ANTICHEAT · ĐĂNG NHẬP ĐỂ ĐỒNG BỘ");
         try
         {
             var apiBaseUrl = _settings.ApiBaseUrl;
@@ -86,7 +85,7 @@ public partial class HomeWindow
         {
             var login = SignIn.Begin();
             Process.Start(new ProcessStartInfo(login.AbsoluteUri) { UseShellExecute = true })?.Dispose();
-            SetAccountText(AccountStatus, "Đang chờ xác minh trong trình duyệt Steam...");
+            DalrivikUi.SetText(AccountStatus, "Đang chờ xác minh trong trình duyệt Steam...");
         }
         catch (Exception failure)
         {
@@ -100,7 +99,7 @@ public partial class HomeWindow
         EndSession();
         await SignIn.SignOutAsync();
         LogoutSteamButton.IsEnabled = true;
-        SetAccountText(AccountStatus, "Đã đăng xuất khỏi TelleLia trên thiết bị này.");
+        DalrivikUi.SetText(AccountStatus, "Đã đăng xuất khỏi TelleLia trên thiết bị này.");
     }
 
     private async void DiscordLinkButton_Click(object sender, RoutedEventArgs e)
@@ -127,20 +126,20 @@ public partial class HomeWindow
     {
         if (!SignIn.TryAccept(authorizationUri, out var code, out var verifier, out var refused))
         {
-            SetAccountText(AccountStatus, refused);
+            DalrivikUi.SetText(AccountStatus, refused);
             return;
         }
-        SetAccountText(AccountStatus, "ĐANG ĐỒNG BỘ");
+        DalrivikUi.SetText(AccountStatus, "ĐANG ĐỒNG BỘ");
         try
         {
             var (session, me) = await SignIn.CompleteAsync(code, verifier, _deviceId, CancellationToken.None);
             await StartSessionAsync(session, me);
-            SetAccountText(AccountStatus, "Đăng nhập thành công. HUD đã liên kết với SteamID của bạn.");
+            DalrivikUi.SetText(AccountStatus, "Đăng nhập thành công. HUD đã liên kết với SteamID của bạn.");
         }
         catch (TaskCanceledException)
         {
             // Nothing here cancels the exchange, so this is the client's own timeout.
-            SetAccountText(AccountStatus, "Máy chủ phản hồi quá chậm khi hoàn tất đăng nhập Steam");
+            DalrivikUi.SetText(AccountStatus, "Máy chủ phản hồi quá chậm khi hoàn tất đăng nhập Steam");
         }
         catch (Exception failure)
         {
@@ -150,7 +149,7 @@ public partial class HomeWindow
 
     private async Task RestoreSessionAsync(LauncherAuthToken stored)
     {
-        SetAccountText(AccountStatus, "ĐANG ĐỒNG BỘ");
+        DalrivikUi.SetText(AccountStatus, "ĐANG ĐỒNG BỘ");
         LauncherMe me;
         try
         {
@@ -170,7 +169,7 @@ public partial class HomeWindow
             return;
         }
         await StartSessionAsync(stored, me);
-        SetAccountText(AccountStatus, "Phiên Steam đã được khôi phục an toàn trên thiết bị này.");
+        DalrivikUi.SetText(AccountStatus, "Phiên Steam đã được khôi phục an toàn trên thiết bị này.");
     }
 
     private async Task StartSessionAsync(LauncherAuthToken session, LauncherMe? me)
@@ -220,7 +219,7 @@ public partial class HomeWindow
             _security.StatusChanged -= Security_StatusChanged;
             _security.Dispose();
             _security = null;
-            SetAccountText(SecurityMonitorStatus, "ANTICHEAT · ĐĂNG NHẬP ĐỂ ĐỒNG BỘ");
+            DalrivikUi.SetText(SecurityMonitorStatus, "ANTICHEAT · ĐĂNG NHẬP ĐỂ ĐỒNG BỘ");
         }
         if (_hudGuard is not null)
         {
@@ -238,6 +237,14 @@ public partial class HomeWindow
         EndSession();
     }
 
+    /// <summary>A poll the server refused ends the session, unless a sign-out already stopped it.</summary>
+    private void SessionRefused(Exception failure, CancellationToken stop)
+    {
+        if (stop.IsCancellationRequested) return;
+        SessionLost();
+        AccountStatus.Text = AccountErrorText(failure);
+    }
+
     private async Task HeartbeatLoopAsync(LauncherAuthToken session, CancellationToken stop)
     {
         while (!stop.IsCancellationRequested)
@@ -245,7 +252,7 @@ public partial class HomeWindow
             if (DateTimeOffset.UtcNow >= session.ExpiresAt)
             {
                 SessionLost();
-                SetAccountText(AccountStatus, "ĐĂNG NHẬP LẠI STEAM");
+                DalrivikUi.SetText(AccountStatus, "ĐĂNG NHẬP LẠI STEAM");
                 return;
             }
             var next = HeartbeatRetryMilliseconds;
@@ -259,14 +266,12 @@ public partial class HomeWindow
             }
             catch (Exception failure) when (SignIn.Rejected(failure))
             {
-                if (stop.IsCancellationRequested) return;
-                SessionLost();
-                AccountStatus.Text = AccountErrorText(failure);
+                SessionRefused(failure, stop);
                 return;
             }
             catch
             {
-                // Unreachable for now; the next beat tries again.
+                // The server could not be reached; the next beat tries again.
             }
             try { await Task.Delay(next, stop); } catch (OperationCanceledException) { return; }
         }
@@ -274,7 +279,7 @@ public partial class HomeWindow
 
     private async Task StatusLoopAsync(CancellationToken stop)
     {
-        SetAccountText(GlobalStatus, "ĐANG ĐỒNG BỘ");
+        DalrivikUi.SetText(GlobalStatus, "ĐANG ĐỒNG BỘ");
         while (!stop.IsCancellationRequested)
         {
             var next = StatusRetryMilliseconds;
@@ -290,9 +295,7 @@ public partial class HomeWindow
             }
             catch (Exception failure) when (SignIn.Rejected(failure))
             {
-                if (stop.IsCancellationRequested) return;
-                SessionLost();
-                AccountStatus.Text = AccountErrorText(failure);
+                SessionRefused(failure, stop);
                 return;
             }
             catch (Exception failure)
@@ -313,13 +316,13 @@ public partial class HomeWindow
         _security.StatusChanged += Security_StatusChanged;
         _hudGuard.Start();
         _security.Start();
-        SetAccountText(SecurityMonitorStatus, _security.Status);
+        DalrivikUi.SetText(SecurityMonitorStatus, _security.Status);
     }
 
     /// <summary>Raised on the service's worker threads.</summary>
     private void Security_StatusChanged() => Dispatcher.BeginInvoke(new Action(() =>
     {
-        if (_security is { } security) SetAccountText(SecurityMonitorStatus, security.Status);
+        if (_security is { } security) DalrivikUi.SetText(SecurityMonitorStatus, security.Status);
     }));
 
     /// <summary>Raised on the guard's timer thread.</summary>
@@ -351,8 +354,8 @@ public partial class HomeWindow
 
     private void ShowSignedOut()
     {
-        SetAccountText(SteamPersonaName, "ĐĂNG NHẬP STEAM");
-        SetAccountText(SteamSidebarName, "ĐĂNG NHẬP STEAM");
+        DalrivikUi.SetText(SteamPersonaName, "ĐĂNG NHẬP STEAM");
+        DalrivikUi.SetText(SteamSidebarName, "ĐĂNG NHẬP STEAM");
         SteamIdText.Text = string.Empty;
         SteamSidebarId.Text = string.Empty;
         SteamRoleText.Text = string.Empty;
@@ -360,15 +363,15 @@ public partial class HomeWindow
         if (SteamSidebarAvatar is not null) SteamSidebarAvatar.Source = null;
         SteamLoginButton.Visibility = Visibility.Visible;
         LogoutSteamButton.Visibility = Visibility.Collapsed;
-        SetAccountText(AccountStatus, "Đăng nhập Steam để liên kết đúng nhân vật, team và HUD.");
-        SetAccountText(GlobalStatus, "Đăng nhập Steam để tiếp tục");
+        DalrivikUi.SetText(AccountStatus, "Đăng nhập Steam để liên kết đúng nhân vật, team và HUD.");
+        DalrivikUi.SetText(GlobalStatus, "Đăng nhập Steam để tiếp tục");
     }
 
     private void ShowDinoStatus(LauncherDino? dino)
     {
         if (dino is null || !dino.Online)
         {
-            SetAccountText(GlobalStatus, "CHƯA CÓ DINO ONLINE");
+            DalrivikUi.SetText(GlobalStatus, "CHƯA CÓ DINO ONLINE");
             return;
         }
         var growth = double.IsFinite(dino.Growth) ? $"{Math.Clamp(dino.Growth, 0, 100):0}%" : "--";
@@ -388,10 +391,6 @@ public partial class HomeWindow
             return null;
         }
     }
-
-    /// <summary>A Vietnamese text from the localisation table, relabelled when the language changes.</summary>
-    private static void SetAccountText(TextBlock block, string vietnamese) =>
-        DalrivikUi.SetText(block, LauncherLocalization.Text(vietnamese, "vi"), LauncherLocalization.Text(vietnamese, "en"));
 
     private static string AccountErrorText(Exception failure) => failure is PlatformClientException platform
         ? LauncherLocalization.ApiError(platform.Code, platform.Message)

@@ -56,7 +56,7 @@ public partial class HomeWindow
         VoicePttHotkeyInput.Hotkey = _settings.VoicePushToTalkHotkey;
         VoiceContinuousHotkeyInput.Hotkey = _settings.VoiceContinuousHotkey;
         VoiceMuteHotkeyInput.Hotkey = _settings.VoiceMuteHotkey;
-        SetAccountText(MumbleBridgeStatus, MumbleVoiceService.ResolveClientExecutable() is null
+        DalrivikUi.SetText(MumbleBridgeStatus, MumbleVoiceService.ResolveClientExecutable() is null
             ? "CHƯA CÀI MUMBLE · BẤM NÚT ĐỂ LAUNCHER TỰ CÀI"
             : "VOICE CHƯA KẾT NỐI");
         SessionChanged += Voice_SessionChanged;
@@ -84,17 +84,17 @@ public partial class HomeWindow
         }
         if (Session is not { } session)
         {
-            SetAccountText(MumbleBridgeStatus, "Đăng nhập Steam để tiếp tục");
+            DalrivikUi.SetText(MumbleBridgeStatus, "Đăng nhập Steam để tiếp tục");
             return;
         }
         if (VoiceBlockedText(Config, null) == VoiceNotConfiguredText)
         {
-            SetAccountText(MumbleBridgeStatus, VoiceNotConfiguredText);
+            DalrivikUi.SetText(MumbleBridgeStatus, VoiceNotConfiguredText);
             return;
         }
         if (MumbleVoiceService.BuildConnectUrl(Config!.VoiceUrl, session.User.DisplayName) is not { } connectUrl)
         {
-            SetAccountText(MumbleBridgeStatus, "Mumble URL phải có dạng mumble://host:port/channel");
+            DalrivikUi.SetText(MumbleBridgeStatus, "Mumble URL phải có dạng mumble://host:port/channel");
             return;
         }
         JoinVoiceButton.IsEnabled = false;
@@ -104,12 +104,12 @@ public partial class HomeWindow
             if (executable is null)
             {
                 var result = await new MumbleSetupService().InstallAsync(new Progress<MumbleSetupProgress>(ShowMumbleSetupProgress));
-                SetAccountText(MumbleBridgeStatus, result.Message);
+                DalrivikUi.SetText(MumbleBridgeStatus, result.Message);
                 if (result.Outcome != MumbleSetupOutcome.Ready) return;
                 executable = MumbleVoiceService.ResolveClientExecutable();
                 if (executable is null)
                 {
-                    SetAccountText(MumbleBridgeStatus, "Không tìm thấy Mumble client");
+                    DalrivikUi.SetText(MumbleBridgeStatus, "Không tìm thấy Mumble client");
                     return;
                 }
             }
@@ -145,7 +145,7 @@ public partial class HomeWindow
         {
             if (shown == text) return;
             shown = text;
-            SetAccountText(MumbleBridgeStatus, text);
+            DalrivikUi.SetText(MumbleBridgeStatus, text);
         }
         string? ended = null;
         try
@@ -222,7 +222,7 @@ public partial class HomeWindow
                 _voiceStop = null;
                 stop.Dispose();
                 ShowVoiceButton(on: false);
-                if (ended is not null) SetAccountText(MumbleBridgeStatus, ended);
+                if (ended is not null) DalrivikUi.SetText(MumbleBridgeStatus, ended);
             }
         }
     }
@@ -232,13 +232,13 @@ public partial class HomeWindow
         if (_voiceStop is not { } stop) return;
         _voiceStop = null;
         JoinVoiceButton.IsEnabled = false;
-        SetAccountText(MumbleBridgeStatus, "ĐANG NGẮT KẾT NỐI...");
+        DalrivikUi.SetText(MumbleBridgeStatus, "ĐANG NGẮT KẾT NỐI...");
         stop.Cancel();
         // The loop disconnects the client it connected before it ends.
         await _voiceLoop;
         stop.Dispose();
         ShowVoiceButton(on: false);
-        SetAccountText(MumbleBridgeStatus, message);
+        DalrivikUi.SetText(MumbleBridgeStatus, message);
         JoinVoiceButton.IsEnabled = true;
     }
 
@@ -257,7 +257,7 @@ public partial class HomeWindow
         if (id == (input ? _settings.VoiceInputDeviceId : _settings.VoiceOutputDeviceId)) return;
         SaveSettings(settings => input ? settings with { VoiceInputDeviceId = id } : settings with { VoiceOutputDeviceId = id });
         // The devices go into Mumble's settings when voice connects.
-        if (_voiceStop is not null) SetAccountText(MumbleBridgeStatus, "KẾT NỐI LẠI ĐỂ ÁP DỤNG");
+        if (_voiceStop is not null) DalrivikUi.SetText(MumbleBridgeStatus, "KẾT NỐI LẠI ĐỂ ÁP DỤNG");
     }
 
     /// <summary>Click rather than Checked, so loading the saved mode above saves nothing.</summary>
@@ -281,13 +281,13 @@ public partial class HomeWindow
         try
         {
             await voice.ApplyModeAsync(mode, CancellationToken.None);
-            SetAccountText(MumbleBridgeStatus, mode == MumbleVoiceService.MutedMode ? "Micro đã tắt"
+            DalrivikUi.SetText(MumbleBridgeStatus, mode == MumbleVoiceService.MutedMode ? "Micro đã tắt"
                 : mode == MumbleVoiceService.ContinuousMode ? "Micro luôn bật"
                 : "Push to talk đang dùng phím global của TelleLia");
         }
         catch (InvalidOperationException failure)
         {
-            SetAccountText(MumbleBridgeStatus, failure.Message);
+            DalrivikUi.SetText(MumbleBridgeStatus, failure.Message);
         }
     }
 
@@ -344,13 +344,13 @@ public partial class HomeWindow
         }
         try
         {
-            SetAccountText(MumbleBridgeStatus, "Đang truyền voice");
+            DalrivikUi.SetText(MumbleBridgeStatus, "Đang truyền voice");
             await voice.TalkWhileHeldAsync(gesture.VirtualKey);
-            SetAccountText(MumbleBridgeStatus, "Đã ngừng truyền voice");
+            DalrivikUi.SetText(MumbleBridgeStatus, "Đã ngừng truyền voice");
         }
         catch (InvalidOperationException failure)
         {
-            SetAccountText(MumbleBridgeStatus, failure.Message);
+            DalrivikUi.SetText(MumbleBridgeStatus, failure.Message);
         }
     }
 }

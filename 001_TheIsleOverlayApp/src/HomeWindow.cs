@@ -147,7 +147,18 @@ public partial class HomeWindow : Window, IComponentConnector
     {
         switch (connectionId)
         {
-            case 1: ((HomeWindow)target).Loaded += HomeWindow_Loaded; break;
+            case 1:
+                // Each page's start-up runs after the shell's own, in page order; closing stops
+                // their background work.
+                Loaded += HomeWindow_Loaded;
+                Loaded += Account_Loaded;
+                Loaded += Station_Loaded;
+                Loaded += Team_Loaded;
+                Loaded += Voice_Loaded;
+                Loaded += Update_Loaded;
+                Closed += Account_Closed;
+                Closed += Voice_Closed;
+                break;
             case 2: ((Grid)target).MouseLeftButtonDown += TitleBar_MouseLeftButtonDown; break;
             case 3: LauncherVersionText = (TextBlock)target; break;
             case 4: LauncherUpdateStatus = (TextBlock)target; break;
@@ -168,7 +179,7 @@ public partial class HomeWindow : Window, IComponentConnector
             case 13:
                 ((Button)target).Click += NavigationButton_Click;
                 break;
-            case 14: SteamSidebarAvatar = (Image)target; Loaded += Account_Loaded; Closed += Account_Closed; break;
+            case 14: SteamSidebarAvatar = (Image)target; break;
             case 15: SteamSidebarName = (TextBlock)target; break;
             case 16: SteamSidebarId = (TextBlock)target; break;
             case 18: PageTitle = (TextBlock)target; break;
@@ -184,7 +195,7 @@ public partial class HomeWindow : Window, IComponentConnector
             case 28: LogoutSteamButton = (Button)target; LogoutSteamButton.Click += LogoutSteamButton_Click; break;
             case 29: AccountStatus = (TextBlock)target; break;
             case 30: MapPage = (FrameworkElement)target; break;
-            case 31: OpenMapButton = (Button)target; OpenMapButton.Click += OpenMapButton_Click; Loaded += Station_Loaded; break;
+            case 31: OpenMapButton = (Button)target; OpenMapButton.Click += OpenMapButton_Click; break;
             case 32: OverlayLoadingProgress = (ProgressBar)target; break;
             case 33: EditOverlayButton = (Button)target; EditOverlayButton.Click += EditOverlayButton_Click; break;
             case 34: ShowMapCheck = (CheckBox)target; ShowMapCheck.Click += HudToggle_Click; break;
@@ -193,7 +204,7 @@ public partial class HomeWindow : Window, IComponentConnector
             case 37: ShowDamageCheck = (CheckBox)target; ShowDamageCheck.Click += HudToggle_Click; break;
             case 38: HealthHudModeInput = (ComboBox)target; HealthHudModeInput.SelectionChanged += HealthHudModeInput_SelectionChanged; break;
             case 39: TeamPage = (FrameworkElement)target; break;
-            case 40: TeamCodeInput = (TextBox)target; Loaded += Team_Loaded; break;
+            case 40: TeamCodeInput = (TextBox)target; break;
             case 41: TeamPasswordInput = (PasswordBox)target; TeamPasswordInput.PasswordChanged += TeamPasswordInput_PasswordChanged; break;
             case 42: TeamPasswordPlaceholder = (TextBlock)target; break;
             case 43: ((Button)target).Click += JoinTeamButton_Click; break;
@@ -212,7 +223,7 @@ public partial class HomeWindow : Window, IComponentConnector
             case 56: SaveTeamNameButton = (Button)target; SaveTeamNameButton.Click += SaveTeamNameButton_Click; break;
             case 57: TeamStatus = (TextBlock)target; break;
             case 58: VoicePage = (FrameworkElement)target; break;
-            case 59: JoinVoiceButton = (Button)target; JoinVoiceButton.Click += JoinVoiceButton_Click; Loaded += Voice_Loaded; Closed += Voice_Closed; break;
+            case 59: JoinVoiceButton = (Button)target; JoinVoiceButton.Click += JoinVoiceButton_Click; break;
             case 60: MumbleBridgeStatus = (TextBlock)target; break;
             case 61: VoiceInputDeviceInput = (ComboBox)target; VoiceInputDeviceInput.SelectionChanged += VoiceDevice_SelectionChanged; break;
             case 62: VoiceOutputDeviceInput = (ComboBox)target; VoiceOutputDeviceInput.SelectionChanged += VoiceDevice_SelectionChanged; break;
@@ -260,7 +271,7 @@ public partial class HomeWindow : Window, IComponentConnector
             case 93: SettingsLauncherInstallPath = (TextBlock)target; break;
             // The builder wires this button's Click itself, to OpenLauncherFolder.
             case 94: OpenLauncherFolderButton = (Button)target; break;
-            case 95: CheckLauncherUpdateButton = (Button)target; CheckLauncherUpdateButton.Click += CheckLauncherUpdateButton_Click; Loaded += Update_Loaded; break;
+            case 95: CheckLauncherUpdateButton = (Button)target; CheckLauncherUpdateButton.Click += CheckLauncherUpdateButton_Click; break;
             // No field: 17 the Discord link, 43 join team, 50 copy team code. Their clicks belong
             // to the account and team pages.
             case 17: ((Button)target).Click += DiscordLinkButton_Click; break;

@@ -133,7 +133,16 @@ internal sealed class LauncherProcessMonitor : ILauncherProcessMonitor
             }
             if (report) Changed?.Invoke();
         };
-        watcher.Start();
+        try
+        {
+            watcher.Start();
+        }
+        catch
+        {
+            // Start refused (no elevation, WMI down): the caller never gets it to dispose.
+            watcher.Dispose();
+            throw;
+        }
         return watcher;
     }
 

@@ -55,7 +55,7 @@ public partial class MainWindow
     private void OpenLargeMap()
     {
         _miniMapBounds = new Rect(Left, Top, Width, Height);
-        var monitor = MonitorOf(_miniMapBounds);
+        var monitor = PrimeHudPlacementPolicy.MonitorFor(_miniMapBounds, OverlayPlacementPolicy.Monitors());
         _largeMap = true;
         Left = monitor.Left;
         Top = monitor.Top;
@@ -98,15 +98,6 @@ public partial class MainWindow
         // Re-read first: the launcher saves its own settings to the same file.
         _settings = _settingsStore.Load() with { LargeMapZoom = _largeMapZoom };
         _settingsStore.Save(_settings);
-    }
-
-    private static Rect MonitorOf(Rect window)
-    {
-        var monitors = OverlayPlacementPolicy.Monitors();
-        var centre = new Point(window.Left + window.Width / 2, window.Top + window.Height / 2);
-        foreach (var monitor in monitors)
-            if (monitor.Contains(centre)) return monitor;
-        return monitors[0];
     }
 
     /// <summary>

@@ -423,7 +423,7 @@ public sealed class MumbleSetupService
         return client;
     }
 
-    private static void TryDeleteInstaller(string installerPath)
+    internal static void TryDeleteInstaller(string installerPath)
     {
         try
         {

@@ -40,7 +40,7 @@ public partial class NpcapRequiredWindow
     {
         if (_setup is not null) return;
         _setup = new CancellationTokenSource();
-        DalrivikNpcapView.SetText(Heading, "ĐANG THIẾT LẬP NPCAP");
+        DalrivikUi.SetText(Heading, "ĐANG THIẾT LẬP NPCAP");
         DalrivikNpcapView.SetLabel(InstallButton, "ĐANG CÀI…");
         InstallButton.IsEnabled = false;
         LaterButton.Visibility = Visibility.Collapsed;
@@ -78,14 +78,14 @@ public partial class NpcapRequiredWindow
     {
         // A cancelling setup keeps its "cancelling" line until the result arrives.
         if (_setup is null || _setup.IsCancellationRequested) return;
-        DalrivikNpcapView.SetText(SetupStatusLabel!, progress.Stage switch
+        DalrivikUi.SetText(SetupStatusLabel!, progress.Stage switch
         {
             NpcapSetupStage.Downloading => "ĐANG TẢI TỪ NPCAP.COM",
             NpcapSetupStage.Verifying => "ĐANG XÁC MINH FILE CHÍNH THỨC",
             NpcapSetupStage.Installing => "ĐANG CHỜ CỬA SỔ NPCAP",
             _ => "ĐANG KIỂM TRA SAU CÀI ĐẶT",
         });
-        DalrivikNpcapView.SetText(SetupDetailLabel!, progress.Message);
+        DalrivikUi.SetText(SetupDetailLabel!, progress.Message);
         SetupProgress.IsIndeterminate = progress.Percent is null;
         SetupProgress.Value = progress.Percent ?? 0;
         // Checking belongs to the install step; "done" lights only on Ready.
@@ -97,14 +97,14 @@ public partial class NpcapRequiredWindow
 
     private void ShowResult(NpcapSetupResult result)
     {
-        DalrivikNpcapView.SetText(Heading, result.Outcome switch
+        DalrivikUi.SetText(Heading, result.Outcome switch
         {
             NpcapSetupOutcome.Ready => "NPCAP ĐÃ SẴN SÀNG",
             NpcapSetupOutcome.RebootRequired => "CẦN KHỞI ĐỘNG LẠI WINDOWS",
             NpcapSetupOutcome.Cancelled => "CHƯA CÀI NPCAP",
             _ => "CÀI ĐẶT CHƯA THÀNH CÔNG",
         });
-        DalrivikNpcapView.SetText(SetupDetailLabel!, result.Message);
+        DalrivikUi.SetText(SetupDetailLabel!, result.Message);
         SetupStatusLabel!.Visibility = Visibility.Collapsed;
         SetupProgress.Visibility = Visibility.Collapsed;
         CancelButton.Visibility = Visibility.Collapsed;
@@ -131,7 +131,7 @@ public partial class NpcapRequiredWindow
         if (_setup is null || _setup.IsCancellationRequested) return;
         _setup.Cancel();
         CancelButton.IsEnabled = false;
-        DalrivikNpcapView.SetText(SetupStatusLabel!, "ĐANG HỦY TẢI…");
+        DalrivikUi.SetText(SetupStatusLabel!, "ĐANG HỦY TẢI…");
     }
 
     private void NpcapRequiredWindow_Closing(object? sender, CancelEventArgs e)

@@ -21,9 +21,8 @@ public sealed class NpcapSetupService
 
     internal static readonly Uri OfficialInstallerUri = new("https://npcap.com/dist/npcap-1.88.exe");
 
-    // Unlike Mumble there is no SHA-256 pin: the file's hash was not known when this was written,
-    // so the installer stands on a signature Windows itself validates (WinVerifyTrust) from one of
-    // the Npcap maker's company names.
+    // Unlike Mumble there is no SHA-256 pin, so the installer stands on a signature Windows itself
+    // validates (WinVerifyTrust) from one of the Npcap maker's company names.
     private static readonly string[] OfficialSignerNames = { "Insecure.Com LLC", "Nmap Software LLC" };
     private const string OfficialHost = "npcap.com";
     // The installer is about a megabyte; anything far larger is not it.
@@ -153,7 +152,7 @@ public sealed class NpcapSetupService
         finally
         {
             // Every path, success included, leaves no installer in the temp folder.
-            TryDeleteInstaller(installerPath);
+            MumbleSetupService.TryDeleteInstaller(installerPath);
         }
     }
 
@@ -294,21 +293,4 @@ public sealed class NpcapSetupService
             // caller cancellation.
             Timeout = TimeSpan.FromMinutes(2),
         };
-
-    private static void TryDeleteInstaller(string installerPath)
-    {
-        try
-        {
-            if (File.Exists(installerPath))
-            {
-                File.Delete(installerPath);
-            }
-        }
-        catch (IOException)
-        {
-        }
-        catch (UnauthorizedAccessException)
-        {
-        }
-    }
 }

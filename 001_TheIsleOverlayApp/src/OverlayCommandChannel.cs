@@ -76,6 +76,9 @@ internal sealed class OverlayCommandChannel : IDisposable
         }
     }
 
-    private static string DefaultPipeName() =>
-        "VNArenaLauncher.Overlay." + System.Diagnostics.Process.GetCurrentProcess().SessionId;
+    private static string DefaultPipeName()
+    {
+        using var process = System.Diagnostics.Process.GetCurrentProcess();
+        return "VNArenaLauncher.Overlay." + process.SessionId;
+    }
 }

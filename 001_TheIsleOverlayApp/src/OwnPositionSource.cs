@@ -13,7 +13,7 @@ internal sealed record OwnMapPosition(WorldLocation Location, double? HeadingDeg
 internal static class OwnPositionSource
 {
     /// <summary>A local movement sample as the telemetry snapshot MapPositionPolicy judges.</summary>
-    internal static TelemetrySnapshot Snapshot(LocalMovementObservation observation) => new()
+    private static TelemetrySnapshot Snapshot(LocalMovementObservation observation) => new()
     {
         // A decoded own-movement packet means the player is in game with a live reading.
         Success = true,

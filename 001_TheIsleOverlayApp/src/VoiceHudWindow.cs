@@ -19,8 +19,8 @@ public sealed class VoiceHudWindow : Window, IComponentConnector
     internal TextBlock VoiceStatusText = null!;
     internal Border StatusLight = null!;
 
-    // Connected. The theme was written for an older hexagon look; the builder now hands it
-    // collapsed stand-in shapes (ids 2 to 5), so its styling lands on invisible parts.
+    // Connected. The shapes behind ids 2 to 5 are collapsed and exist only as connector targets,
+    // so LauncherTheme's styling of them has no visible effect.
     internal Grid HudSurface = null!;
     internal Polygon OuterHex = null!;
     internal Polygon InnerHex = null!;
@@ -56,8 +56,7 @@ public sealed class VoiceHudWindow : Window, IComponentConnector
             case 1: HudSurface = (Grid)target; break;
             case 2: OuterHex = (Polygon)target; break;
             case 3: InnerHex = (Polygon)target; break;
-            // 4 is the old azimuth path, which nothing reads; 5, the speaking path, stands where
-            // the microphone glyph was.
+            // 4, the azimuth path, needs no field: nothing reads it.
             case 5: MicIcon = (Path)target; break;
             case 6:
                 ResizeGrip = (Thumb)target;

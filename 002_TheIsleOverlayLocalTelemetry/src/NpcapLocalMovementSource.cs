@@ -260,6 +260,13 @@ public sealed class NpcapLocalMovementSource : ILocalMovementSource
                 _gamePorts = game is null ? new HashSet<int>() : ReadUdpPorts(game.Id);
                 return _gamePorts;
             }
+            catch (Exception failure) when (failure is InvalidOperationException or System.ComponentModel.Win32Exception)
+            {
+                // The game exited between the lookup and StartTime, or its start time is not
+                // readable: this runs in the capture callback, so keep the last ports until the
+                // next refresh instead of throwing there.
+                return _gamePorts;
+            }
             finally
             {
                 foreach (var process in processes)
