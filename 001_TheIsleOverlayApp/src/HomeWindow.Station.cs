@@ -24,6 +24,8 @@ public partial class HomeWindow
 
     private Process? _overlayProcess;
     private bool _overlayStarting;
+    // Set while the HUD guard holds the overlay stopped, so it comes back once the guard clears.
+    private bool _overlayPausedByGuard;
     private BootCoverWindow? _bootCover;
 
     /// <summary>
@@ -70,7 +72,27 @@ public partial class HomeWindow
         ShowPrimeHudCheck.Click += HudToggle_Click;
         ShowZonesOnMinimapCheck.Click += HudToggle_Click;
         ShowBossCheck.Click += HudToggle_Click;
+        HudBlockedChanged += Station_HudBlockedChanged;
         ShowOverlayState(running: false, loading: false);
+    }
+
+    /// <summary>
+    /// The HUD guard pauses the HUD while another HUD, a packet capturer or a foreign overlay runs:
+    /// the overlay is stopped, and started again when the guard clears.
+    /// </summary>
+    private void Station_HudBlockedChanged()
+    {
+        if (HudBlocked && _overlayProcess is { } running)
+        {
+            _overlayPausedByGuard = true;
+            StopOverlay(running);
+        }
+        else if (!HudBlocked && _overlayPausedByGuard)
+        {
+            _overlayPausedByGuard = false;
+            if (_overlayProcess is null) StartOverlay();
+        }
+        if (HudBlocked) DalrivikUi.SetText(GlobalStatus, "ANTICHEAT · ĐÃ CHẶN HUD KHÁC ĐANG CHẠY");
     }
 
     /// <summary>Click rather than Checked, so loading the saved values above saves nothing.</summary>
@@ -125,6 +147,11 @@ public partial class HomeWindow
             return;
         }
         if (_overlayStarting) return;
+        if (HudBlocked)
+        {
+            DalrivikUi.SetText(GlobalStatus, "ANTICHEAT · ĐÃ CHẶN HUD KHÁC ĐANG CHẠY");
+            return;
+        }
         _overlayStarting = true;
         OpenMapButton.IsEnabled = false;
         ShowOverlayState(running: false, loading: true);
