@@ -120,6 +120,7 @@ public partial class HomeWindow
     {
         var show = ShowTeammatesOnMinimapCheck.IsChecked == true;
         SaveSettings(settings => settings with { ShowTeammatesOnMinimap = show });
+        SendToOverlay(OverlayCommandChannel.ReloadSettings);
     }
 
     private void TeamPasswordInput_PasswordChanged(object sender, RoutedEventArgs e) =>

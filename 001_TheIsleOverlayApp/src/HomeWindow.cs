@@ -338,21 +338,24 @@ public partial class HomeWindow : Window, IComponentConnector
     {
         // The box also changes its text for its prompts; only a newly captured chord is saved.
         var hotkey = HotkeyInput.Hotkey;
-        if (hotkey.Length > 0 && hotkey != _settings.MapHotkey)
-            SaveSettings(settings => settings with { MapHotkey = hotkey });
+        if (hotkey.Length == 0 || hotkey == _settings.MapHotkey) return;
+        SaveSettings(settings => settings with { MapHotkey = hotkey });
+        SendToOverlay(OverlayCommandChannel.ReloadSettings);
     }
 
     private void EditHotkeyInput_TextChanged(object sender, TextChangedEventArgs e)
     {
         var hotkey = EditHotkeyInput.Hotkey;
-        if (hotkey.Length > 0 && hotkey != _settings.OverlayEditHotkey)
-            SaveSettings(settings => settings with { OverlayEditHotkey = hotkey });
+        if (hotkey.Length == 0 || hotkey == _settings.OverlayEditHotkey) return;
+        SaveSettings(settings => settings with { OverlayEditHotkey = hotkey });
+        SendToOverlay(OverlayCommandChannel.ReloadSettings);
     }
 
     private void MapShapeInput_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (MapShapeInput.SelectedValue is string shape && shape != _settings.MapShape)
-            SaveSettings(settings => settings with { MapShape = shape });
+        if (MapShapeInput.SelectedValue is not string shape || shape == _settings.MapShape) return;
+        SaveSettings(settings => settings with { MapShape = shape });
+        SendToOverlay(OverlayCommandChannel.ReloadSettings);
     }
 
     private void AutoUpdateLauncherCheck_Click(object sender, RoutedEventArgs e)
