@@ -64,6 +64,10 @@ public sealed class BackendClient : IDisposable
                 SelfDinoReceivedTimestamp = 0;
                 SelfPrime = null;
                 SelfPrimeReceivedTimestamp = 0;
+                World = null;
+                WorldReceivedTimestamp = 0;
+                Boss = null;
+                BossReceivedTimestamp = 0;
             }
             _accessToken = normalized;
         }

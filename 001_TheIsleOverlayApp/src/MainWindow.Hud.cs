@@ -34,10 +34,12 @@ public partial class MainWindow
         _primeHud = new PrimeHudWindow { Owner = this };
         // Unlike the other panels the boss bar's chrome does not make it topmost.
         _bossBar = new BossBarWindow { Owner = this, Topmost = true };
-        _nightOverlay = new NightOverlayWindow { Owner = this };
+        // Not owned: an owned window always stays above its owner, and the curtain darkens the game, not the overlay.
+        _nightOverlay = new NightOverlayWindow();
         ApplyHudSettings();
         _captureCompatibility = new CaptureCompatibilityRenderingController();
         RegisterOverlayWindows();
+        _captureCompatibility.Register(_nightOverlay);
         _captureCompatibility.Start();
         EditModeChanged += Hud_EditModeChanged;
         SettingsReloaded += ApplyHudSettings;
@@ -162,7 +164,7 @@ public partial class MainWindow
     private void RefreshBossBar()
     {
         if (_bossBar is null) return;
-        if (!_settings.ShowBoss || Backend.Boss is not { } boss)
+        if (!_settings.ShowBoss || Received(Backend.Boss, Backend.BossReceivedTimestamp) is not { } boss)
         {
             _bossBar.Hide();
             return;
@@ -174,11 +176,18 @@ public partial class MainWindow
         _bossBar.Top = at.Y;
     }
 
+    /// <summary>
+    /// The last poll's boss or world while its receipt is no older than the vitals allow, so polls
+    /// that keep failing do not leave it on screen.
+    /// </summary>
+    private static T? Received<T>(T? value, long receivedTimestamp) where T : class =>
+        value is not null && receivedTimestamp != 0 && Stopwatch.GetElapsedTime(receivedTimestamp) <= HealthHudDataPolicy.MaximumReceiptAge ? value : null;
+
     /// <summary>The server's darkness over the whole display the overlay is on.</summary>
     private void RefreshNightOverlay()
     {
         if (_nightOverlay is null) return;
-        if (Backend.World is not { } world)
+        if (Received(Backend.World, Backend.WorldReceivedTimestamp) is not { } world)
         {
             _nightOverlay.HideNow();
             return;
@@ -186,7 +195,13 @@ public partial class MainWindow
         _nightOverlay.Place(PrimeHudPlacementPolicy.MonitorFor(MiniMapRect, OverlayPlacementPolicy.Monitors()));
         var darkness = world.NightDark ? world.Darkness : 0;
         // FadeTo hides the curtain once it reaches zero but never shows it.
-        if (darkness > 0 && !_nightOverlay.IsVisible) _nightOverlay.Show();
+        if (darkness > 0 && !_nightOverlay.IsVisible)
+        {
+            _nightOverlay.Show();
+            // A window shown last tops the topmost band; raising the overlay again brings its owned HUD panels with it.
+            Topmost = false;
+            Topmost = true;
+        }
         _nightOverlay.FadeTo(darkness);
     }
 }

@@ -122,7 +122,7 @@ public partial class MainWindow
     {
         BossCanvas.Children.Clear();
         // When the player is the boss, the player arrow already marks it.
-        if (!_settings.ShowBoss || Backend.Boss is not { IsSelf: false } boss)
+        if (!_settings.ShowBoss || Received(Backend.Boss, Backend.BossReceivedTimestamp) is not { IsSelf: false } boss)
         {
             BossCanvas.Visibility = Visibility.Collapsed;
             return;

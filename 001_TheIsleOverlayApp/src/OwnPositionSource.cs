@@ -25,9 +25,11 @@ internal static class OwnPositionSource
 
     internal static OwnMapPosition? Choose(LocalMovementObservation? local, TeamMember? server, DateTimeOffset now, long nowTimestamp)
     {
+        var serverFresh = server is not null && MapPositionPolicy.IsFresh(server, nowTimestamp);
+        // A packet sample has no heading of its own: the server's fresh one turns the arrow.
         if (local is { } sample && MapPositionPolicy.IsFresh(Snapshot(sample), now))
-            return new OwnMapPosition(sample.Movement.Location, sample.Movement.HeadingDegrees, true);
-        if (server is not null && MapPositionPolicy.IsFresh(server, nowTimestamp))
+            return new OwnMapPosition(sample.Movement.Location, serverFresh ? server!.HeadingDegrees : null, true);
+        if (serverFresh)
             return new OwnMapPosition(new WorldLocation { X = server.X!.Value, Y = server.Y!.Value, Z = server.Z }, server.HeadingDegrees, false);
         return null;
     }

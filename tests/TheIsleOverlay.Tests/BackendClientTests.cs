@@ -171,5 +171,9 @@ public sealed class BackendClientTests
         Assert.Null(client.SelfPrime);
         Assert.Null(client.SelfPosition);
         Assert.NotNull(client.Boss);
+
+        // Signing out takes world and boss with the rest.
+        client.SetAccessToken(null);
+        Assert.Equal((null, null, 0L, 0L), (client.World, client.Boss, client.WorldReceivedTimestamp, client.BossReceivedTimestamp));
     }
 }

@@ -32,7 +32,7 @@ public sealed class LocalTelemetryTests
 
     private static LocalMovementObservation Observation(int second, ExactVitals? vitals) => new(
         Now.AddSeconds(second),
-        new UnrealMovementCandidate(new WorldLocation { X = 1, Y = 2 }, 0),
+        new UnrealMovementCandidate(new WorldLocation { X = 1, Y = 2 }),
         DinosaurVitals: vitals is null ? null : new LocalDinosaurVitalsObservation(Now.AddSeconds(second), vitals, 7));
 
     [Fact]

@@ -27,9 +27,9 @@ public sealed class OverlayMapTests
 
         var local = OwnPositionSource.Choose(Local(now.AddSeconds(-1)), backend.SelfPosition, now, System.Diagnostics.Stopwatch.GetTimestamp());
         Assert.True(local!.FromGame);
-        Assert.Equal(5, local.Location.X);
-        // This sample's layout carried no heading, and none is invented.
-        Assert.Null(local.HeadingDegrees);
+        // The packet gives the place; the heading is the server's while its position is fresh.
+        Assert.Equal((5d, 90d), (local.Location.X, local.HeadingDegrees));
+        Assert.Null(OwnPositionSource.Choose(Local(now), backend.SelfPosition with { Fresh = false }, now, System.Diagnostics.Stopwatch.GetTimestamp())!.HeadingDegrees);
 
         // A game sample past its 2 s falls back to the server, heading and all.
         var server = OwnPositionSource.Choose(Local(now.AddSeconds(-3)), backend.SelfPosition, now, System.Diagnostics.Stopwatch.GetTimestamp());
