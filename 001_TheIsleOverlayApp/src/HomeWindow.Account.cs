@@ -7,7 +7,7 @@ namespace TheIsleOverlay.App;
 /// <summary>
 /// The account page and the launcher state every page shares: the API clients, the signed-in
 /// session and what runs while it lasts (heartbeat, status line, config, Discord presence and the
-/// anti-cheat service with its HUD guard).
+/// anti-cheat service, which sets the rules of the HUD guard that runs while the launcher does).
 /// </summary>
 public partial class HomeWindow
 {
@@ -22,7 +22,8 @@ public partial class HomeWindow
     private string _deviceId = string.Empty;
     private CancellationTokenSource? _sessionStop;
     private LauncherSecurityService? _security;
-    private ThirdPartyHudGuard? _hudGuard;
+    /// <summary>Runs for the launcher's whole life; signed out it keeps the built-in rules.</summary>
+    private readonly ThirdPartyHudGuard _hudGuard = new();
 
     internal PlatformClient Platform { get; } = new();
 
@@ -52,6 +53,8 @@ public partial class HomeWindow
     {
         ShowSignedOut();
         DalrivikUi.SetText(SecurityMonitorStatus, "ANTICHEAT · ĐĂNG NHẬP ĐỂ ĐỒNG BỘ");
+        _hudGuard.Changed += HudGuard_Changed;
+        _hudGuard.Start();
         try
         {
             var apiBaseUrl = _settings.ApiBaseUrl;
@@ -76,6 +79,8 @@ public partial class HomeWindow
         if (Application.Current is App { AuthBroker: { } broker }) broker.AuthorizationReceived -= AuthBroker_AuthorizationReceived;
         // The stored session stays for the next start; only what runs now is stopped.
         StopSessionWork();
+        _hudGuard.Changed -= HudGuard_Changed;
+        _hudGuard.Dispose();
         _discordPresence.Dispose();
     }
 
@@ -221,13 +226,8 @@ public partial class HomeWindow
             _security = null;
             DalrivikUi.SetText(SecurityMonitorStatus, "ANTICHEAT · ĐĂNG NHẬP ĐỂ ĐỒNG BỘ");
         }
-        if (_hudGuard is not null)
-        {
-            _hudGuard.Changed -= HudGuard_Changed;
-            _hudGuard.Dispose();
-            _hudGuard = null;
-        }
-        UpdateHudBlocked();
+        // The guard stays on; only the session's rules go.
+        _hudGuard.Configure(HudGuardRules.Default);
     }
 
     /// <summary>The server refused the session (401/403), or it expired; the caller tells why.</summary>
@@ -308,13 +308,10 @@ public partial class HomeWindow
 
     private void StartSecurity()
     {
-        _hudGuard = new ThirdPartyHudGuard();
-        _hudGuard.Changed += HudGuard_Changed;
         // PlatformClient is the transport; the service's defaults are the real process, domain,
         // artifact and module monitors.
         _security = new LauncherSecurityService(Platform, hudGuard: _hudGuard);
         _security.StatusChanged += Security_StatusChanged;
-        _hudGuard.Start();
         _security.Start();
         DalrivikUi.SetText(SecurityMonitorStatus, _security.Status);
     }
@@ -330,7 +327,7 @@ public partial class HomeWindow
 
     private void UpdateHudBlocked()
     {
-        var blocked = _hudGuard?.Signals.Count > 0;
+        var blocked = _hudGuard.Signals.Count > 0;
         if (blocked == HudBlocked) return;
         HudBlocked = blocked;
         HudBlockedChanged?.Invoke();

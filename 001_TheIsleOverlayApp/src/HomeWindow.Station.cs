@@ -164,6 +164,13 @@ public partial class HomeWindow
                 ShowOverlayState(running: false, loading: false);
                 return;
             }
+            // The guard may have signalled during the check or the dialog.
+            if (HudBlocked)
+            {
+                ShowOverlayState(running: false, loading: false);
+                DalrivikUi.SetText(GlobalStatus, "ANTICHEAT · ĐÃ CHẶN HUD KHÁC ĐANG CHẠY");
+                return;
+            }
             StartOverlay();
         }
         finally

@@ -208,7 +208,9 @@ internal sealed class LauncherProcessMonitor : ILauncherProcessMonitor
 
         var image = observation.ImagePath ?? ReadProcessImagePath(observation.ProcessId);
         var started = observation.StartedAt ?? StartTime(observation.ProcessId) ?? observation.EventAt;
-        var identity = image is null ? new ExecutableIdentity(null, "unknown", null) : _inspector.Inspect(image);
+        ExecutableIdentity identity;
+        // The start scan and the WMI event threads call at once; the inspector's cache is not thread-safe.
+        lock (_inspector) identity = image is null ? new ExecutableIdentity(null, "unknown", null) : _inspector.Inspect(image);
         var process = new LauncherProcessIdentity(
             ThirdPartyHudPolicy.NormalizeProcessName(image ?? observation.Name),
             identity.Sha256!,

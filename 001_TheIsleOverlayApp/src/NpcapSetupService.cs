@@ -13,7 +13,6 @@ namespace TheIsleOverlay.App;
 /// </summary>
 public sealed class NpcapSetupService
 {
-    public const string NpcapVersion = "1.88";
     internal const string DownloadingMessage = "ĐANG TẢI NPCAP 1.88 TỪ TRANG CHÍNH THỨC…";
     internal const string VerifyingMessage = "ĐANG KIỂM TRA FILE VÀ CHỮ KÝ SỐ…";
     internal const string InstallingMessage = "HOÀN TẤT CÀI ĐẶT TRONG CỬA SỔ NPCAP…";
@@ -72,10 +71,12 @@ public sealed class NpcapSetupService
             return Ready();
         }
 
-        string installerPath = Path.Combine(_downloadDirectory, $"npcap-{NpcapVersion}-{Guid.NewGuid():N}.exe");
+        // The name the HUD guard's capture allowlist knows, in a folder of its own per download.
+        string installerDirectory = Path.Combine(_downloadDirectory, Guid.NewGuid().ToString("N"));
+        string installerPath = Path.Combine(installerDirectory, "npcap-installer.exe");
         try
         {
-            Directory.CreateDirectory(_downloadDirectory);
+            Directory.CreateDirectory(installerDirectory);
             try
             {
                 await DownloadInstallerAsync(installerPath, progress, cancellationToken).ConfigureAwait(false);
@@ -153,6 +154,7 @@ public sealed class NpcapSetupService
         {
             // Every path, success included, leaves no installer in the temp folder.
             MumbleSetupService.TryDeleteInstaller(installerPath);
+            try { Directory.Delete(installerDirectory); } catch (Exception failure) when (failure is IOException or UnauthorizedAccessException) { }
         }
     }
 

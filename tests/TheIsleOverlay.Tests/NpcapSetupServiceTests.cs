@@ -80,9 +80,13 @@ public sealed class NpcapSetupServiceTests : IDisposable
     [Fact]
     public async Task Working_capture_after_install_is_ready_whatever_the_exit_code()
     {
-        var result = await Service(_ => Task.FromResult(3010), installedAfter: true).InstallAsync();
+        string? ran = null;
+        var result = await Service(path => { ran = path; return Task.FromResult(3010); }, installedAfter: true).InstallAsync();
 
         Assert.Equal(NpcapSetupOutcome.Ready, result.Outcome);
+        // Run under the name the HUD guard's capture allowlist knows, from a folder that goes with it.
+        Assert.Equal("npcap-installer.exe", Path.GetFileName(ran));
+        Assert.Empty(Directory.GetFileSystemEntries(_directory));
     }
 
     [Fact]
