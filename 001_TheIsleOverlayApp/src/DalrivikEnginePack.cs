@@ -25,8 +25,7 @@ internal static class DalrivikEnginePack
 
     internal static async Task EnsureLatestAsync(string apiBaseUrl, CancellationToken cancellationToken)
     {
-        // The trailing slash keeps the API base path when the relative offer path is resolved.
-        var baseUri = new Uri(apiBaseUrl.TrimEnd('/') + "/", UriKind.Absolute);
+        var baseUri = PlatformClient.ApiBaseUri(apiBaseUrl);
         var offerUri = new Uri(baseUri, OfferPath);
         using var response = await Http.GetAsync(offerUri, cancellationToken).ConfigureAwait(false);
         // A server that offers no pack keeps whatever pack is installed.

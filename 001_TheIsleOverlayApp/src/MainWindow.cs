@@ -87,7 +87,13 @@ public partial class MainWindow : Window, IComponentConnector
     {
         switch (connectionId)
         {
-            case 1: ((MainWindow)target).Closed += MainWindow_Closed; ((MainWindow)target).SourceInitialized += Map_SourceInitialized; ((MainWindow)target).SourceInitialized += Combat_SourceInitialized; ((MainWindow)target).SourceInitialized += Hud_SourceInitialized; ((MainWindow)target).SourceInitialized += Voice_SourceInitialized; break;
+            case 1:
+                Closed += MainWindow_Closed;
+                SourceInitialized += Map_SourceInitialized;
+                SourceInitialized += Combat_SourceInitialized;
+                SourceInitialized += Hud_SourceInitialized;
+                SourceInitialized += Voice_SourceInitialized;
+                break;
             case 2: OverlayRoot = (Grid)target; break;
             case 3: MapOverlayLayer = (Grid)target; break;
             case 4: LargeMapBackdrop = (Border)target; break;
@@ -126,8 +132,7 @@ public partial class MainWindow : Window, IComponentConnector
             case 34: ((Button)target).Click += ClearWaypoints_Click; break;
             case 35: ((Button)target).Click += MyLocation_Click; break;
             case 36: ((Button)target).Click += CloseMap_Click; break;
-            case 37: ((Button)target).Click += PrimeZones_Click;
-                break;
+            case 37: ((Button)target).Click += PrimeZones_Click; break;
         }
     }
 

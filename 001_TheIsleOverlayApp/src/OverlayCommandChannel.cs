@@ -15,29 +15,18 @@ internal sealed class OverlayCommandChannel : IDisposable
     internal const string EnterEditMode = "edit";
     private const int SendTimeoutMilliseconds = 1000;
 
-    private readonly string _pipeName;
+    private readonly string _pipeName = DefaultPipeName();
     private readonly CancellationTokenSource _stop = new();
-
-    public OverlayCommandChannel() : this(DefaultPipeName())
-    {
-    }
-
-    internal OverlayCommandChannel(string pipeName)
-    {
-        _pipeName = pipeName;
-    }
 
     /// <summary>Overlay side: raises each received command on a background thread.</summary>
     public void Listen(Action<string> received) => _ = Task.Run(() => ListenAsync(received, _stop.Token));
 
     /// <summary>Launcher side: false when no overlay is listening.</summary>
-    public static bool Send(string command) => Send(command, DefaultPipeName());
-
-    internal static bool Send(string command, string pipeName)
+    public static bool Send(string command)
     {
         try
         {
-            using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
+            using var client = new NamedPipeClientStream(".", DefaultPipeName(), PipeDirection.Out, PipeOptions.CurrentUserOnly);
             client.Connect(SendTimeoutMilliseconds);
             var message = Encoding.UTF8.GetBytes(command + "\n");
             client.Write(message, 0, message.Length);

@@ -47,7 +47,11 @@ public sealed class PlatformClient : IDisposable, ILauncherSecurityTransport
         ? _baseUri?.ToString() + "|" + AccessToken
         : null;
 
-    public void Configure(string baseUrl, string? accessToken = null)
+    /// <summary>
+    /// The API base with one trailing slash, so relative paths resolve under it. Every client of
+    /// the API base, the update and mod-engine downloads too, goes through this one rule.
+    /// </summary>
+    internal static Uri ApiBaseUri(string baseUrl)
     {
         var normalizedBaseUri = new Uri(baseUrl.TrimEnd('/') + "/", UriKind.Absolute);
         // Plain HTTP is accepted only for loopback hosts; any other scheme or a non-loopback HTTP
@@ -57,6 +61,12 @@ public sealed class PlatformClient : IDisposable, ILauncherSecurityTransport
         {
             throw new InvalidOperationException("SERVER URL MUST USE HTTPS");
         }
+        return normalizedBaseUri;
+    }
+
+    public void Configure(string baseUrl, string? accessToken = null)
+    {
+        var normalizedBaseUri = ApiBaseUri(baseUrl);
 
         if (_baseUri != normalizedBaseUri)
         {

@@ -5,7 +5,6 @@ namespace TheIsleOverlay.Core;
 /// the on-disk schema of the remote entity session cache.
 /// </summary>
 public sealed record VerifiedRemoteEntityTelemetry(
-    ulong NetHandle,
     string? SpeciesId,
     bool IsProvisional,
     int ConfirmationHits,

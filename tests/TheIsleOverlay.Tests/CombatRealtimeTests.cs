@@ -8,7 +8,7 @@ namespace TheIsleOverlay.Tests;
 public sealed class CombatRealtimeTests
 {
     [Fact]
-    public void TryParse_KillGivesTheKillFeedMessage()
+    public void TryParseKillGivesTheKillFeedMessage()
     {
         var parsed = CombatRealtimeClient.TryParse(
             """{"type":"kill","id":"k-7","at":"2025-03-01T10:20:30Z","attacker":{"name":"RexHunter","species":"BP_Tyrannosaurus_C"},"victim":{"name":"TrikeGuard","species":"Triceratops"}}""",
@@ -23,7 +23,7 @@ public sealed class CombatRealtimeTests
     }
 
     [Fact]
-    public void TryParse_DamageGivesItsValue()
+    public void TryParseDamageGivesItsValue()
     {
         Assert.True(CombatRealtimeClient.TryParse("""{"type":"damage","value":123.5}""", out var kill, out var damage));
         Assert.Null(kill);
@@ -37,7 +37,7 @@ public sealed class CombatRealtimeTests
     [InlineData("""{"type":"kill","id":"k","at":"2025-03-01T10:20:30Z","attacker":{"name":"a","species":"b"}}""")]
     [InlineData("""[{"type":"damage","value":1}]""")]
     [InlineData("""{"type":"damage",""")]
-    public void TryParse_SkipsUnknownAndMalformedMessages(string text)
+    public void TryParseSkipsUnknownAndMalformedMessages(string text)
     {
         Assert.False(CombatRealtimeClient.TryParse(text, out var kill, out var damage));
         Assert.Null(kill);
@@ -45,7 +45,7 @@ public sealed class CombatRealtimeTests
     }
 
     [Fact]
-    public void ReconnectDelay_DoublesUpToThirtySeconds()
+    public void ReconnectDelayDoublesUpToThirtySeconds()
     {
         Assert.Equal(TimeSpan.FromSeconds(1), CombatRealtimeClient.ReconnectDelay(0));
         Assert.Equal(TimeSpan.FromSeconds(8), CombatRealtimeClient.ReconnectDelay(3));
@@ -54,7 +54,7 @@ public sealed class CombatRealtimeTests
     }
 
     [Fact]
-    public async Task Client_SendsTheTokenAsBearerHeaderAndRaisesServerMessages()
+    public async Task ClientSendsTheTokenAsBearerHeaderAndRaisesServerMessages()
     {
         var port = FreePort();
         using var server = new HttpListener();
@@ -85,7 +85,7 @@ public sealed class CombatRealtimeTests
     }
 
     [Fact]
-    public async Task Client_GivesUpWhenTheServerRefusesTheSession()
+    public async Task ClientGivesUpWhenTheServerRefusesTheSession()
     {
         var port = FreePort();
         using var server = new HttpListener();

@@ -69,8 +69,18 @@ public sealed class LauncherUpdaterTests : IDisposable
         Assert.Equal(LauncherUpdateStage.Failed, _reports[^1].Stage);
     }
 
-    private Task<LauncherUpdateResult> RunAsync() =>
-        new LauncherUpdater("http://127.0.0.1/base", "1.0.0", _http, _directory, _started.Add)
+    [Fact]
+    public async Task PlainHttpToAnotherHostFailsBeforeAnyRequest()
+    {
+        var result = await RunAsync("http://updates.invalid/base");
+
+        Assert.False(result.InstallerStarted);
+        Assert.Equal(LauncherUpdateStage.Failed, _reports[^1].Stage);
+        Assert.Empty(_http.Requests);
+    }
+
+    private Task<LauncherUpdateResult> RunAsync(string apiBaseUrl = "http://127.0.0.1/base") =>
+        new LauncherUpdater(apiBaseUrl, "1.0.0", _http, _directory, _started.Add)
             .CheckAndInstallAsync(new ListProgress(_reports));
 
     private static string Hash(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));

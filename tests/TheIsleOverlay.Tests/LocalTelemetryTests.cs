@@ -108,11 +108,11 @@ public sealed class LocalTelemetryTests
         var cache = new RemoteEntitySessionCache(path);
         VerifiedRemoteEntityTelemetry[] entities =
         [
-            new(1, "Stegosaurus", false, 3, Now.AddSeconds(-1)),
-            new(2, "Rex", true, 9, Now),
-            new(3, "unknown", false, 9, Now),
-            new(4, "Rex", false, 2, Now),
-            new(5, "Rex", false, 5, Now.AddSeconds(-6)),
+            new("Stegosaurus", false, 3, Now.AddSeconds(-1)),
+            new("Rex", true, 9, Now),
+            new("unknown", false, 9, Now),
+            new("Rex", false, 2, Now),
+            new("Rex", false, 5, Now.AddSeconds(-6)),
         ];
 
         cache.Remember("game", "127.0.0.1:7777", entities, Now);

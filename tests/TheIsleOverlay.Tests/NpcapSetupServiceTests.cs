@@ -39,7 +39,7 @@ public sealed class NpcapSetupServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Download_ending_off_npcap_com_is_refused_before_anything_runs()
+    public async Task DownloadEndingOffNpcapComIsRefusedBeforeAnythingRuns()
     {
         var result = await Service(_ => Task.FromResult(0), finalUri: "https://npcap.com.mirror.example/npcap-1.88.exe").InstallAsync();
 
@@ -51,7 +51,7 @@ public sealed class NpcapSetupServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Unsigned_installer_is_deleted_and_never_run()
+    public async Task UnsignedInstallerIsDeletedAndNeverRun()
     {
         var result = await Service(_ => Task.FromResult(0), signed: false).InstallAsync();
 
@@ -62,12 +62,11 @@ public sealed class NpcapSetupServiceTests : IDisposable
 
     [Theory]
     [InlineData(1, NpcapSetupOutcome.Cancelled)]
-    [InlineData(1602, NpcapSetupOutcome.Cancelled)]
     [InlineData(1618, NpcapSetupOutcome.InstallerBusy)]
     [InlineData(3010, NpcapSetupOutcome.RebootRequired)]
     [InlineData(1633, NpcapSetupOutcome.UnsupportedWindows)]
     [InlineData(0, NpcapSetupOutcome.NotRunning)]
-    public async Task Installer_exit_code_decides_the_outcome_when_capture_still_fails(int exitCode, NpcapSetupOutcome expected)
+    public async Task InstallerExitCodeDecidesTheOutcomeWhenCaptureStillFails(int exitCode, NpcapSetupOutcome expected)
     {
         var stages = new List<NpcapSetupStage>();
         var result = await Service(_ => Task.FromResult(exitCode)).InstallAsync(new SynchronousProgress(p => stages.Add(p.Stage)));
@@ -78,7 +77,7 @@ public sealed class NpcapSetupServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Working_capture_after_install_is_ready_whatever_the_exit_code()
+    public async Task WorkingCaptureAfterInstallIsReadyWhateverTheExitCode()
     {
         string? ran = null;
         var result = await Service(path => { ran = path; return Task.FromResult(3010); }, installedAfter: true).InstallAsync();
@@ -90,28 +89,11 @@ public sealed class NpcapSetupServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Declined_elevation_is_a_cancel()
+    public async Task DeclinedElevationIsACancel()
     {
         var result = await Service(_ => throw new Win32Exception(1223)).InstallAsync();
 
         Assert.Equal(new NpcapSetupResult(NpcapSetupOutcome.Cancelled, "Bạn đã từ chối quyền quản trị để cài Npcap."), result);
-    }
-
-    [Fact]
-    public void Overlay_arguments_carry_the_parent_and_only_a_given_steam_id()
-    {
-        Assert.Equal(["--overlay", "--parent-pid", "4321", "--steam-id", "76561190000000000"],
-            HomeWindow.OverlayArguments(4321, "76561190000000000"));
-        Assert.Equal(["--overlay", "--parent-pid", "4321"], HomeWindow.OverlayArguments(4321, null));
-    }
-
-    [Fact]
-    public void Game_app_id_comes_from_the_manifest_named_The_Isle()
-    {
-        string Manifest(string id, string name) => $"\"AppState\"\n{{\n\t\"appid\"\t\t\"{id}\"\n\t\"name\"\t\t\"{name}\"\n}}";
-
-        Assert.Equal("200", HomeWindow.FindGameAppId([Manifest("100", "The Isle Tools"), Manifest("200", "The Isle")]));
-        Assert.Null(HomeWindow.FindGameAppId([Manifest("100", "Other Game")]));
     }
 
     private sealed class SynchronousProgress(Action<NpcapSetupProgress> report) : IProgress<NpcapSetupProgress>

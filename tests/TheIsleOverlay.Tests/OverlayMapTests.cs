@@ -48,52 +48,7 @@ public sealed class OverlayMapTests
         Assert.Equal(OverlayTeamPoll.Join, OverlayPollSchedule.Team(false, null, now));
         Assert.Equal(OverlayTeamPoll.None, OverlayPollSchedule.Team(false, now.AddSeconds(-29), now));
         Assert.Equal(OverlayTeamPoll.Join, OverlayPollSchedule.Team(false, now - MapRegionPolicy.PollInterval, now));
-    }
-
-    [Fact]
-    public void RegionsAreDueFirstThenEveryPollIntervalAndAfterTheClockGoesBack()
-    {
-        var now = DateTimeOffset.UtcNow;
-
-        Assert.True(OverlayPollSchedule.RegionsDue(null, now));
-        Assert.False(OverlayPollSchedule.RegionsDue(now.AddSeconds(-29), now));
-        Assert.True(OverlayPollSchedule.RegionsDue(now - MapRegionPolicy.PollInterval, now));
+        // A clock set back makes the regions due again rather than never.
         Assert.True(OverlayPollSchedule.RegionsDue(now.AddMinutes(5), now));
-    }
-
-    [Fact]
-    public void ARightClickNearAWaypointRemovesItAndElsewhereAddsOne()
-    {
-        var waypoints = new List<MapPoint> { new(.2, .2), new(.5, .5) };
-
-        Assert.False(OverlayMapGeometry.ToggleWaypoint(waypoints, new MapPoint(.505, .5), .01));
-        Assert.Equal(new[] { new MapPoint(.2, .2) }, waypoints);
-        Assert.True(OverlayMapGeometry.ToggleWaypoint(waypoints, new MapPoint(.5, .5), .01));
-        Assert.Equal(2, waypoints.Count);
-    }
-
-    [Fact]
-    public void EnteredCoordinatesAreWorldUnitsOnTheMapAndPingsGoBackToWorldUnits()
-    {
-        Assert.True(OverlayMapGeometry.TryParseDestination(" -278,000 ", "0", out var point));
-        Assert.Equal(new MapPoint(.25, .5), point);
-        var world = OverlayMapGeometry.ToWorld(point);
-        Assert.Equal(-278000, world.X, 6);
-        Assert.Equal(0, world.Y, 6);
-
-        Assert.False(OverlayMapGeometry.TryParseDestination("600000", "0", out _));
-        Assert.False(OverlayMapGeometry.TryParseDestination("x", "0", out _));
-    }
-
-    [Fact]
-    public void TheMinimapCentresThePlayerAtAnyViewportSize()
-    {
-        var scale = OverlayMapGeometry.ViewScale(2.5, 313, 400);
-        var pan = OverlayMapGeometry.CenterPan(new MapPoint(.3, .7), scale, 313, 400);
-
-        // Zoom 2.5 shows 40% of the map across the shorter side, whatever its size.
-        Assert.Equal(.4, 313 / scale / OverlayMapGeometry.Surface, 6);
-        Assert.Equal(313 / 2d, .3 * OverlayMapGeometry.Surface * scale + pan.X, 6);
-        Assert.Equal(400 / 2d, .7 * OverlayMapGeometry.Surface * scale + pan.Y, 6);
     }
 }

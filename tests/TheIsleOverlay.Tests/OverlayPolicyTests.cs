@@ -10,6 +10,14 @@ public sealed class OverlayPolicyTests
     private static TimeSpan Ms(int value) => TimeSpan.FromMilliseconds(value);
 
     [Fact]
+    public void OverlayArgumentsCarryTheParentAndOnlyAGivenSteamId()
+    {
+        Assert.Equal(["--overlay", "--parent-pid", "4321", "--steam-id", "76561190000000000"],
+            HomeWindow.OverlayArguments(4321, "76561190000000000"));
+        Assert.Equal(["--overlay", "--parent-pid", "4321"], HomeWindow.OverlayArguments(4321, null));
+    }
+
+    [Fact]
     public void LargeMapRetriesActivationWithinTheGraceThenClosesOnlyIfItWasInteractive()
     {
         Assert.Equal(LargeMapInputAction.None, Decide(false, true, true, true, Ms(0), 0));

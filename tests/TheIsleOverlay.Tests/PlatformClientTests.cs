@@ -43,6 +43,20 @@ public sealed class PlatformClientTests
     }
 
     [Fact]
+    public async Task HeartbeatAsksTheServerAndA401SignsOut()
+    {
+        var handler = new FakeHttpHandler().On("GET /api/v1/me", HttpStatusCode.OK, "{}");
+        using var client = Client(handler);
+
+        Assert.True((await client.SendHeartbeatAsync()).Ok);
+        Assert.Equal("Bearer token", handler.Requests[0].Request.Headers.Authorization?.ToString());
+
+        handler.On("GET /api/v1/me", HttpStatusCode.Unauthorized, "{}");
+        await Assert.ThrowsAsync<PlatformClientException>(() => client.SendHeartbeatAsync());
+        Assert.False(client.IsAuthenticated);
+    }
+
+    [Fact]
     public async Task MeAndStatusReadTheProfileWalletAndDino()
     {
         var handler = new FakeHttpHandler()

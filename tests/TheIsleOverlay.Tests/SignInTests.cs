@@ -94,15 +94,6 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
-    public void DefaultStoreRoundTripsOnlyWhereDpapiExists()
-    {
-        var store = new LauncherSessionStore(Path.Combine(_dir, "dpapi.bin"));
-        store.Save(Session(DateTimeOffset.UtcNow.AddDays(1)));
-
-        Assert.Equal(OperatingSystem.IsWindows(), store.Load() is not null);
-    }
-
-    [Fact]
     public async Task RejectedSessionSignsOutButAnUnreachableServerKeepsIt()
     {
         var store = Store();

@@ -18,7 +18,7 @@ public sealed class VoiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Voice_connects_only_with_server_voice_and_a_live_allowed_hud_state()
+    public async Task VoiceConnectsOnlyWithServerVoiceAndALiveAllowedHudState()
     {
         var handler = new FakeHttpHandler()
             .On("GET /api/v1/launcher/config", HttpStatusCode.OK, """{"voiceUrl":"mumble://voice.example:64738/Arena","voice":{"available":true}}""")
@@ -37,7 +37,7 @@ public sealed class VoiceTests : IDisposable
     }
 
     [Fact]
-    public void Mumble_command_lines_carry_the_player_name_and_the_mode_actions()
+    public void MumbleCommandLinesCarryThePlayerNameAndTheModeActions()
     {
         Assert.Equal("mumble://Rex%20Hunter%40x@voice.example:64738/Arena%20One",
             MumbleVoiceService.BuildConnectUrl("mumble://old@voice.example:64738/Arena One", "Rex Hunter@x"));
@@ -74,7 +74,7 @@ public sealed class VoiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Download_ending_off_the_official_hosts_is_refused_before_anything_runs()
+    public async Task DownloadEndingOffTheOfficialHostsIsRefusedBeforeAnythingRuns()
     {
         var result = await Setup(_ => Task.FromResult(0), new Uri("https://dl.mumble.info.mirror.example/mumble.exe")).InstallAsync();
 
@@ -86,7 +86,7 @@ public sealed class VoiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Installer_with_another_hash_is_deleted_and_never_run()
+    public async Task InstallerWithAnotherHashIsDeletedAndNeverRun()
     {
         var result = await Setup(_ => Task.FromResult(0), sha256: new string('0', 64)).InstallAsync();
 
@@ -100,7 +100,7 @@ public sealed class VoiceTests : IDisposable
     [InlineData(3010, MumbleSetupOutcome.RebootRequired, null)]
     [InlineData(1618, MumbleSetupOutcome.Failed, null)]
     [InlineData(1603, MumbleSetupOutcome.Failed, 1603)]
-    public async Task Installer_exit_code_decides_the_outcome_while_mumble_is_still_missing(int exitCode, MumbleSetupOutcome expected, int? reported)
+    public async Task InstallerExitCodeDecidesTheOutcomeWhileMumbleIsStillMissing(int exitCode, MumbleSetupOutcome expected, int? reported)
     {
         var result = await Setup(_ => Task.FromResult(exitCode)).InstallAsync();
 
@@ -110,7 +110,7 @@ public sealed class VoiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Working_mumble_after_install_is_ready_and_declined_elevation_is_a_cancel()
+    public async Task WorkingMumbleAfterInstallIsReadyAndDeclinedElevationIsACancel()
     {
         Assert.Equal(MumbleSetupOutcome.Ready, (await Setup(_ => Task.FromResult(3010), installedAfter: true).InstallAsync()).Outcome);
 
