@@ -76,14 +76,8 @@ public sealed class BackendClient : IDisposable
     public void Configure(string baseUrl, string deviceId)
     {
         // Trimming and re-adding one slash makes relative paths such as "api/v1/hud/team" resolve
-        // under the base path. Without the trailing slash, new Uri(base, path) would replace the
-        // last segment.
-        var baseUri = new Uri(baseUrl.TrimEnd('/') + "/", UriKind.Absolute);
-        // Plain HTTP is accepted only for loopback hosts. Any other non-HTTPS scheme is rejected
-        // before the session is touched.
-        if (!baseUri.Scheme.Equals(Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase) &&
-            (!baseUri.Scheme.Equals(Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase) || !baseUri.IsLoopback))
-            throw new InvalidOperationException("SERVER URL MUST USE HTTPS");
+        // under the base path; plain HTTP only to a loopback host, checked before the session is touched.
+        var baseUri = PlatformClient.ApiBaseUri(baseUrl);
         lock (_sessionLock)
         {
             if (_baseUri != baseUri || _deviceId != deviceId)

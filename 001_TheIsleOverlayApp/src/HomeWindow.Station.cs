@@ -92,7 +92,14 @@ public partial class HomeWindow
             _overlayPausedByGuard = false;
             if (_overlayProcess is null) StartOverlay();
         }
+        ShowHudBlocked();
+    }
+
+    /// <summary>Shows the guard's block in the status line; true while it holds.</summary>
+    private bool ShowHudBlocked()
+    {
         if (HudBlocked) DalrivikUi.SetText(GlobalStatus, "ANTICHEAT · ĐÃ CHẶN HUD KHÁC ĐANG CHẠY");
+        return HudBlocked;
     }
 
     /// <summary>Click rather than Checked, so loading the saved values above saves nothing.</summary>
@@ -146,12 +153,7 @@ public partial class HomeWindow
             StopOverlay(running);
             return;
         }
-        if (_overlayStarting) return;
-        if (HudBlocked)
-        {
-            DalrivikUi.SetText(GlobalStatus, "ANTICHEAT · ĐÃ CHẶN HUD KHÁC ĐANG CHẠY");
-            return;
-        }
+        if (_overlayStarting || ShowHudBlocked()) return;
         _overlayStarting = true;
         OpenMapButton.IsEnabled = false;
         ShowOverlayState(running: false, loading: true);
@@ -159,16 +161,11 @@ public partial class HomeWindow
         {
             // Opening a capture device can take a moment, so the check stays off the UI thread.
             var availability = await Task.Run(NpcapLocalMovementSource.CheckAvailability);
-            if (!availability.IsAvailable && new NpcapRequiredWindow(new NpcapSetupService()) { Owner = this }.ShowDialog() != true)
+            // The guard is asked again: it may have signalled during the check or the dialog.
+            if (!availability.IsAvailable && new NpcapRequiredWindow(new NpcapSetupService()) { Owner = this }.ShowDialog() != true
+                || ShowHudBlocked())
             {
                 ShowOverlayState(running: false, loading: false);
-                return;
-            }
-            // The guard may have signalled during the check or the dialog.
-            if (HudBlocked)
-            {
-                ShowOverlayState(running: false, loading: false);
-                DalrivikUi.SetText(GlobalStatus, "ANTICHEAT · ĐÃ CHẶN HUD KHÁC ĐANG CHẠY");
                 return;
             }
             StartOverlay();

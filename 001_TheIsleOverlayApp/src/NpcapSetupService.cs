@@ -152,9 +152,8 @@ public sealed class NpcapSetupService
         }
         finally
         {
-            // Every path, success included, leaves no installer in the temp folder.
-            MumbleSetupService.TryDeleteInstaller(installerPath);
-            try { Directory.Delete(installerDirectory); } catch (Exception failure) when (failure is IOException or UnauthorizedAccessException) { }
+            // Every path, success included, leaves no installer or its folder in the temp folder.
+            try { Directory.Delete(installerDirectory, recursive: true); } catch (Exception failure) when (failure is IOException or UnauthorizedAccessException) { }
         }
     }
 
