@@ -112,7 +112,7 @@ public sealed class BackendClient : IDisposable
         {
             joinedDocument = await PostDocumentAsync(
                 "api/v1/hud/team/join",
-                new { code = code.Trim() },
+                new { code = code.Trim(), name, password },
                 cancellationToken,
                 session).ConfigureAwait(false);
         }
@@ -234,20 +234,25 @@ public sealed class BackendClient : IDisposable
         WorldLocation location,
         CancellationToken cancellationToken = default)
     {
-        TeamState team = Team ?? throw new InvalidOperationException("TEAM REQUIRED");
-        var ping = new TeamPing(
-            DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-            "YOU",
-            true,
-            location.X,
-            location.Y,
-            location.Z,
-            DateTimeOffset.UtcNow,
-            DateTimeOffset.UtcNow.AddSeconds(15));
-        var pings = new List<TeamPing>(team.Pings ?? Array.Empty<TeamPing>());
-        pings.Add(ping);
-        Team = team with { Pings = pings.AsReadOnly() };
-        return Task.FromResult(ping);
+        // Read and replaced under the session lock, so a concurrent refresh or session change is
+        // neither lost nor undone.
+        lock (_sessionLock)
+        {
+            TeamState team = Team ?? throw new InvalidOperationException("TEAM REQUIRED");
+            var ping = new TeamPing(
+                DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+                "YOU",
+                true,
+                location.X,
+                location.Y,
+                location.Z,
+                DateTimeOffset.UtcNow,
+                DateTimeOffset.UtcNow.AddSeconds(15));
+            var pings = new List<TeamPing>(team.Pings ?? Array.Empty<TeamPing>());
+            pings.Add(ping);
+            Team = team with { Pings = pings.AsReadOnly() };
+            return Task.FromResult(ping);
+        }
     }
 
     private async Task<TeamState> ReadTeamAsync(
@@ -500,9 +505,11 @@ public sealed class BackendClient : IDisposable
         // never reaches the error handling below, so it cannot clear the new session's team.
         lock (_sessionLock)
             CheckSession(session);
-        // An empty body is parsed as an empty object, so error statuses without a body still yield
-        // a message.
-        JsonDocument document = JsonDocument.Parse(string.IsNullOrWhiteSpace(value) ? "{}" : value);
+        // An empty body, or an error status's body that is not JSON, is parsed as an empty object,
+        // so error statuses without a JSON body still yield a message.
+        JsonDocument document;
+        try { document = JsonDocument.Parse(string.IsNullOrWhiteSpace(value) ? "{}" : value); }
+        catch (JsonException) when (!response.IsSuccessStatusCode) { document = JsonDocument.Parse("{}"); }
         if (!response.IsSuccessStatusCode)
         {
             JsonElement error = document.RootElement.ValueKind == JsonValueKind.Object &&

@@ -170,9 +170,11 @@ public sealed class BootCoverWindow : Window
         }
 
         // Clearing the running animation first lets a repeated ShowCover fade from the current
-        // opacity instead of fighting a pending fade-out and its hide.
+        // opacity instead of fighting a pending fade-out and its hide. The current opacity is read
+        // before that, since clearing drops it back to the base value.
+        var current = Opacity;
         BeginAnimation(OpacityProperty, null);
-        var fade = new DoubleAnimation(1, new Duration(TimeSpan.FromMilliseconds(350)))
+        var fade = new DoubleAnimation(current, 1, new Duration(TimeSpan.FromMilliseconds(350)))
         {
             FillBehavior = FillBehavior.HoldEnd
         };

@@ -168,13 +168,15 @@ internal sealed class CaptureCompatibilityRenderingController : IDisposable
 
             changed = _registry.ObserveStarted(processId, processName);
             softwareOnly = _registry.IsActive;
+            // Queued under the lock, so applies reach each window in the order the state changed
+            // and a stale one cannot land last.
+            if (changed) ApplyToRegisteredWindows(softwareOnly);
         }
 
-        // Windows are updated and a log line written only when the overall on/off state flips, not
-        // for every recorder start or stop.
+        // A log line is written only when the overall on/off state flips, not for every recorder
+        // start or stop.
         if (changed)
         {
-            ApplyToRegisteredWindows(softwareOnly);
             WriteDiagnostic(softwareOnly);
         }
     }
@@ -213,11 +215,11 @@ internal sealed class CaptureCompatibilityRenderingController : IDisposable
 
             changed = _registry.ObserveStopped(processId);
             softwareOnly = _registry.IsActive;
+            if (changed) ApplyToRegisteredWindows(softwareOnly);
         }
 
         if (changed)
         {
-            ApplyToRegisteredWindows(softwareOnly);
             WriteDiagnostic(softwareOnly);
         }
     }
@@ -241,7 +243,8 @@ internal sealed class CaptureCompatibilityRenderingController : IDisposable
             }
         }
 
-        // Scheduling happens outside the lock so no dispatcher work is queued while holding _gate.
+        // BeginInvoke only queues, so scheduling never waits on a UI thread, even when a caller
+        // holds _gate.
         foreach (var window in live)
         {
             ScheduleApply(window, softwareOnly);

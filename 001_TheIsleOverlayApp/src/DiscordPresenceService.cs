@@ -28,10 +28,11 @@ public sealed class DiscordPresenceService : IDisposable
             DisposeClient();
             try
             {
-                var client = new DiscordRpcClient(applicationId) { SkipIdenticalPresence = true };
+                // Held in the field from the start, so DisposeClient also frees a client whose
+                // first steps throw.
+                var client = _client = new DiscordRpcClient(applicationId) { SkipIdenticalPresence = true };
                 client.Initialize();
                 client.SetPresence(CreatePresence(largeImageUrl, websiteUrl, discordUrl, _startedAt));
-                _client = client;
                 _applicationId = applicationId;
             }
             catch { DisposeClient(); }

@@ -93,8 +93,9 @@ internal sealed class LauncherArtifactMonitor : ILauncherArtifactMonitor, IDispo
         // bound parsing as well as monitoring.
         foreach (var (kind, values) in new[] { ("file", fileIndicators), ("folder", folderIndicators) })
         {
-            // Only the first 250 of each kind are parsed; extra entries are dropped silently and
-            // do not mark the inventory incomplete.
+            // Only the first 250 of each kind are parsed; extra entries are dropped and mark the
+            // inventory incomplete.
+            if (values.Count > 250) complete = false;
             foreach (var value in values.Take(250))
             {
                 var item = Resolve(value, kind);

@@ -69,7 +69,12 @@ internal static class LauncherBranding
 
         if (root is TextBlock textBlock)
         {
-            textBlock.Text = Replace(textBlock.Text);
+            // Setting Text replaces every inline with one plain run, so only a block that is one
+            // plain run is rewritten whole; formatted inlines and hyperlinks are rebranded below.
+            if (textBlock.Inlines.FirstInline is null or Run { NextInline: null })
+            {
+                textBlock.Text = Replace(textBlock.Text);
+            }
             foreach (var inline in textBlock.Inlines)
             {
                 ApplyInline(inline, visited);

@@ -27,9 +27,9 @@ public static class LauncherLocalization
     /// </summary>
     public static string Text(string value, string? language = null)
     {
-        // Vietnamese output, or an empty value, only gets branding. The language test ignores
-        // case, so "EN" also takes the English path.
-        if (!string.Equals(language ?? Language, "en", StringComparison.OrdinalIgnoreCase) || string.IsNullOrEmpty(value))
+        // Vietnamese output, or an empty or blank value, only gets branding. The language test
+        // ignores case, so "EN" also takes the English path.
+        if (!string.Equals(language ?? Language, "en", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(value))
             return LauncherBranding.Replace(value);
         // Leading and trailing whitespace is measured and put back around the translation, so
         // padding in the layout survives. For example, "  ĐĂNG XUẤT " gives prefix 2 and suffix 1
@@ -286,7 +286,7 @@ public static class LauncherLocalization
         ["LƯU HUD"] = "SAVE HUD",
         ["Tiếng Việt"] = "Vietnamese",
         ["Wheel: Zoom  •  Giữ chuột trái: Kéo map  •  Chuột phải: Thêm/Xóa điểm  •  Chuột giữa: Ping  •  M/Esc: Đóng"] = "Wheel: Zoom  •  Hold left mouse: Pan  •  Right mouse: Add/Remove point  •  Middle mouse: Ping  •  M/Esc: Close",
-        [" MÁU"] = " HEALTH", [" THỂ LỰC"] = " STAMINA", [" ĐÓI"] = " HUNGER", [" KHÁT"] = " THIRST",
+        ["MÁU"] = "HEALTH", ["THỂ LỰC"] = "STAMINA", ["ĐÓI"] = "HUNGER", ["KHÁT"] = "THIRST",
         ["TelleLia · Cài Npcap"] = "TelleLia · Install Npcap", ["01  TẢI"] = "01  DOWNLOAD",
         ["03  CÀI"] = "03  INSTALL", ["04  XONG"] = "04  DONE", ["SẴN SÀNG CÀI ĐẶT"] = "READY TO INSTALL",
         ["ĐỂ SAU"] = "LATER", ["TẢI &amp; CÀI NPCAP  →"] = "DOWNLOAD &amp; INSTALL NPCAP  →",

@@ -84,7 +84,7 @@ public sealed record LauncherBoss(
             : DateTimeOffset.MinValue;
         return new LauncherBoss(
             JsonNumbers.Text(boss, "steamId") ?? string.Empty,
-            JsonNumbers.Text(boss, "name"),
+            JsonNumbers.Text(boss, "name") ?? string.Empty,
             species,
             JsonNumbers.Number(boss, "growth"),
             health,

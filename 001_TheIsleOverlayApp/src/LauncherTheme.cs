@@ -86,6 +86,9 @@ internal static class LauncherTheme
             }
         }
 
+        // StyleText reaches a navigation icon after its button, so the icons are styled again.
+        foreach (var button in Descendants(window).OfType<Button>().Where(IsNavigationButton).ToList())
+            StyleNavigationIcon(button);
         // Named fields are styled after the generic pass so their sizes and accent colours
         // overwrite what StyleText just applied.
         StyleHomeFields(window);
@@ -156,12 +159,13 @@ internal static class LauncherTheme
             window.EditHintText.Foreground = Brush(Accent);
             window.EditHintText.FontFamily = UiStrongFont;
         }
-        // The generic pass runs after the named panels are styled, so their text is reset to the
-        // base font and colour here.
+        // The generic pass runs after the named panels are styled, so it leaves the status and
+        // edit hint texts with their own font and colour.
         foreach (var element in Descendants(window))
         {
             if (element is TextBlock text)
             {
+                if (text == window.LargeMapStatusText || text == window.EditHintText) continue;
                 text.FontFamily = UiFont;
                 text.Foreground = Brush(Text);
             }

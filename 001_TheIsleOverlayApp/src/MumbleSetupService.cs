@@ -140,6 +140,12 @@ public sealed class MumbleSetupService
                 {
                     lastDownloadError = exception;
                 }
+                catch (HttpIOException exception)
+                {
+                    // The connection dropped while the body was read: a download error, so the
+                    // next source is tried.
+                    lastDownloadError = exception;
+                }
                 catch (OperationCanceledException exception)
                     when (!cancellationToken.IsCancellationRequested)
                 {

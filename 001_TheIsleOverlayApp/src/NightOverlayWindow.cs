@@ -44,17 +44,18 @@ public sealed class NightOverlayWindow : Window
 
     /// <summary>
     /// Moves and sizes the curtain to the given display bounds. Degenerate
-    /// bounds are ignored, as are changes below half a pixel.
+    /// bounds are ignored, as are changes below half a pixel. A value still
+    /// unset (NaN) compares false, so the tests are negated to apply it.
     /// </summary>
     internal void Place(Rect bounds)
     {
         if (bounds.Width < 1 || bounds.Height < 1)
             return;
 
-        if (Math.Abs(Left - bounds.Left) >= 0.5) Left = bounds.Left;
-        if (Math.Abs(Top - bounds.Top) >= 0.5) Top = bounds.Top;
-        if (Math.Abs(Width - bounds.Width) >= 0.5) Width = bounds.Width;
-        if (Math.Abs(Height - bounds.Height) >= 0.5) Height = bounds.Height;
+        if (!(Math.Abs(Left - bounds.Left) < 0.5)) Left = bounds.Left;
+        if (!(Math.Abs(Top - bounds.Top) < 0.5)) Top = bounds.Top;
+        if (!(Math.Abs(Width - bounds.Width) < 0.5)) Width = bounds.Width;
+        if (!(Math.Abs(Height - bounds.Height) < 0.5)) Height = bounds.Height;
     }
 
     /// <summary>

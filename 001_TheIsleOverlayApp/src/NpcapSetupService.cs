@@ -81,8 +81,9 @@ public sealed class NpcapSetupService
             {
                 await DownloadInstallerAsync(installerPath, progress, cancellationToken).ConfigureAwait(false);
             }
-            catch (HttpRequestException)
+            catch (Exception exception) when (exception is HttpRequestException or HttpIOException)
             {
+                // HttpIOException: the connection dropped while the body was read.
                 return new NpcapSetupResult(NpcapSetupOutcome.Failed,
                     "Không tải được Npcap từ trang chính thức. Kiểm tra mạng rồi thử lại.");
             }

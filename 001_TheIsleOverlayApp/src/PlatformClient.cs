@@ -143,7 +143,16 @@ public sealed class PlatformClient : IDisposable, ILauncherSecurityTransport
         Task<JsonDocument>? meTask = _cachedStatusUser is null ? GetDocumentAsync("api/v1/me", cancellationToken) : null;
         if (meTask is not null)
         {
-            await Task.WhenAll(dinoTask, meTask).ConfigureAwait(false);
+            try
+            {
+                await Task.WhenAll(dinoTask, meTask).ConfigureAwait(false);
+            }
+            catch
+            {
+                // The request that did succeed still holds a pooled document.
+                foreach (var task in new[] { dinoTask, meTask }) if (task.IsCompletedSuccessfully) task.Result.Dispose();
+                throw;
+            }
         }
         else
         {
@@ -911,7 +920,7 @@ public sealed class PlatformClient : IDisposable, ILauncherSecurityTransport
             // gives 50.
             if (current is { } value && maximum is { } max && max > 0)
             {
-                return NormalizePercent(value / max * 100);
+                return value / max * 100;
             }
         }
         if (alternateRaw is not null)
@@ -920,7 +929,7 @@ public sealed class PlatformClient : IDisposable, ILauncherSecurityTransport
             var maximum = alternateMax is null ? null : NumberValue(element, alternateMax);
             if (current is { } value && maximum is { } max && max > 0)
             {
-                return NormalizePercent(value / max * 100);
+                return value / max * 100;
             }
             if (current is { } percent && percent is >= 0 and <= 100)
             {

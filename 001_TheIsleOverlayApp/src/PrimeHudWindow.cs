@@ -111,9 +111,9 @@ public sealed class PrimeHudWindow : Window
     private static string Signature(LauncherPrime prime)
     {
         System.Text.StringBuilder builder = new();
-        // Total and Required are not part of the key, so a change to either alone does not repaint
-        // the heading or summary.
-        builder.Append(LauncherLocalization.IsEnglish ? 'e' : 'v').Append(prime.Completed).Append('|').Append(prime.Eligible).Append(prime.LockedAt75).Append(prime.Folded);
+        // Total and Required are part of the key, so a change to either repaints the heading and
+        // summary.
+        builder.Append(LauncherLocalization.IsEnglish ? 'e' : 'v').Append(prime.Completed).Append('/').Append(prime.Total).Append('/').Append(prime.Required).Append('|').Append(prime.Eligible).Append(prime.LockedAt75).Append(prime.Folded);
         foreach (LauncherPrimeMission mission in prime.Missions)
         {
             builder.Append('|').Append(mission.Current).Append('/').Append(mission.Target).Append(mission.Completed ? '+' : '-').Append(mission.TitleVi);

@@ -121,12 +121,12 @@ signedIn.MapGet("hud/team", (HttpContext context) =>
         ["members"] = members
     });
 });
-signedIn.MapPost("hud/team/join", (HttpContext context, TeamJoinRequest body) => teams.Join(Me(context).SteamId, body.Code ?? string.Empty) switch
+signedIn.MapPost("hud/team/join", (HttpContext context, TeamJoinRequest body) => teams.Join(Me(context).SteamId, body.Code ?? string.Empty, body.Password) switch
 {
     (var teamId, null) => Results.Json(new { teamId }),
     (_, "TEAM_KICKED") => ApiError.Result(StatusCodes.Status403Forbidden, "TEAM_KICKED", "You were kicked from this team."),
     (_, "TEAM_FULL") => ApiError.Result(StatusCodes.Status409Conflict, "TEAM_FULL", $"This team already has {TeamStore.MaximumMembers} members."),
-    (_, var error) => ApiError.Result(StatusCodes.Status404NotFound, error, "A team code is required.")
+    (_, var error) => ApiError.Result(StatusCodes.Status404NotFound, error, "Team not found or the password is incorrect.")
 });
 signedIn.MapPost("hud/team/leave", (HttpContext context) => teams.Leave(Me(context).SteamId)
     ? Results.Json(new { success = true })

@@ -5,7 +5,7 @@ namespace TheIsleOverlay.StubBackend;
 
 internal sealed record ExchangeRequest(string? Code, string? Verifier);
 
-internal sealed record TeamJoinRequest(string? Code);
+internal sealed record TeamJoinRequest(string? Code, string? Password);
 
 internal sealed record TeamKickRequest(string? SteamId);
 

@@ -2,8 +2,9 @@
 namespace TheIsleOverlay.StubBackend;
 
 /// <summary>
-/// Teams by code. The first join of a code creates the team and makes the joiner its leader; a
-/// player is in one team at a time; a kicked player cannot come back to that team.
+/// Teams by code. The first join of a code creates the team with the password given, if any, and
+/// makes the joiner its leader; later joins must give that password; a player is in one team at a
+/// time; a kicked player cannot come back to that team.
 /// </summary>
 internal sealed class TeamStore
 {
@@ -18,7 +19,7 @@ internal sealed class TeamStore
     internal sealed record Snapshot(string Id, string LeaderSteamId, IReadOnlyList<string> Members);
 
     /// <summary>Returns the team id, or an error code.</summary>
-    internal (string? TeamId, string? Error) Join(string steamId, string code)
+    internal (string? TeamId, string? Error) Join(string steamId, string code, string? password)
     {
         var id = code.Trim().ToUpperInvariant();
         if (id.Length == 0) return (null, "TEAM_NOT_FOUND");
@@ -27,11 +28,12 @@ internal sealed class TeamStore
             _teams.TryGetValue(id, out var team);
             if (team is not null && team.Members.Contains(steamId)) return (id, null);
             if (team is not null && team.Kicked.Contains(steamId)) return (null, "TEAM_KICKED");
+            if (team?.Password is not null && team.Password != password) return (null, "TEAM_NOT_FOUND");
             if (team is not null && team.Members.Count >= MaximumMembers) return (null, "TEAM_FULL");
             RemoveMember(steamId);
             if (team is null)
             {
-                team = new Team { Leader = steamId };
+                team = new Team { Leader = steamId, Password = password };
                 _teams[id] = team;
             }
             team.Members.Add(steamId);
@@ -98,6 +100,7 @@ internal sealed class TeamStore
     private sealed class Team
     {
         public string Leader { get; set; } = string.Empty;
+        public string? Password { get; init; }
         public List<string> Members { get; } = [];
         public HashSet<string> Kicked { get; } = [];
     }

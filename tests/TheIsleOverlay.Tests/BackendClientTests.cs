@@ -37,8 +37,8 @@ public sealed class BackendClientTests
         // Only a fresh sample from an allowed source counts as live.
         Assert.True(team.Members[0].Fresh);
         Assert.False(team.Members[1].Fresh);
-        // The code is trimmed, and the password is never sent.
-        Assert.Equal("{\"code\":\"dalrivik1234\"}", handler.Requests[0].Body);
+        // The code is trimmed; the team name and password go with it.
+        Assert.Equal("{\"code\":\"dalrivik1234\",\"name\":\"name\",\"password\":\"secret\"}", handler.Requests[0].Body);
         Assert.Equal("Bearer token", handler.Requests[0].Request.Headers.Authorization!.ToString());
         Assert.Same(team, client.Team);
     }

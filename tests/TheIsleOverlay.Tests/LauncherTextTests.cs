@@ -17,6 +17,7 @@ public sealed class LauncherTextTests
     public void EnglishTextKeepsItsPaddingAndEveryLanguageIsRebranded()
     {
         Assert.Equal("  SIGN OUT ", LauncherLocalization.Text("  ĐĂNG XUẤT ", "en"));
+        Assert.Equal(" HEALTH", LauncherLocalization.Text(" MÁU", "en"));
         Assert.Equal("Signed out of Dalrivik Arena Launcher on this device.",
             LauncherLocalization.Text("Đã đăng xuất khỏi TelleLia trên thiết bị này.", "EN"));
         Assert.Equal("Đã đăng xuất khỏi Dalrivik Arena Launcher trên thiết bị này.",

@@ -61,7 +61,7 @@ public sealed class PlatformClientTests
     {
         var handler = new FakeHttpHandler()
             .On("GET /api/v1/me", HttpStatusCode.OK, """{"coins":"12.6","steamId":"1","displayName":"Me","role":"admin"}""")
-            .On("GET /api/v1/me/dino", HttpStatusCode.OK, """{"pollAfterMs":50,"dino":{"species":"Rex","health":50,"maxHealth":200}}""");
+            .On("GET /api/v1/me/dino", HttpStatusCode.OK, """{"pollAfterMs":50,"dino":{"species":"Rex","health":50,"maxHealth":200,"stamina":1,"maxStamina":200,"thirst":2,"maxThirst":400}}""");
         using var client = Client(handler);
 
         var me = await client.GetMeAsync();
@@ -72,6 +72,9 @@ public sealed class PlatformClientTests
         Assert.Equal(1000, status.PollAfterMs);
         Assert.Equal("dalrivik_api", status.Source);
         Assert.Equal(25, status.Dino.Health, 3);
+        // A computed percent under 1 is not mistaken for a fraction.
+        Assert.Equal(0.5, status.Dino.Stamina, 3);
+        Assert.Equal(0.5, status.Dino.Thirst, 3);
         // The profile is cached, so the status poll asked only for the dino.
         Assert.Equal(2, handler.Requests.Count);
     }

@@ -31,7 +31,7 @@ public sealed class TeamPageTests
         var refreshed = await client.RefreshTeamAsync();
 
         Assert.Matches(new Regex("^DALRIVIK[0-9]{4}$"), created.Code);
-        Assert.Equal($$"""{"code":"{{created.Code}}"}""", handler.Requests[0].Body);
+        Assert.Equal($$"""{"code":"{{created.Code}}","name":"Me","password":"secret"}""", handler.Requests[0].Body);
         Assert.Equal(created.Code, refreshed.Code);
         var rows = TeamPageModel.Rows(refreshed);
         Assert.Equal(["Me", "Mate"], rows.Select(row => row.Name));

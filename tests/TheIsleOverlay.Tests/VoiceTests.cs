@@ -49,28 +49,47 @@ public sealed class VoiceTests : IDisposable
         Assert.Equal([["rpc", "stoptalking"], ["rpc", "mute"]], MumbleVoiceService.ModeCommands("Muted"));
     }
 
-    /// <summary>Serves the installer bytes; finalUri stands for where redirects ended.</summary>
-    private sealed class InstallerHandler(Uri? finalUri) : HttpMessageHandler
+    /// <summary>
+    /// Serves the installer bytes; finalUri stands for where redirects ended, and the body from
+    /// dropped loses its connection.
+    /// </summary>
+    private sealed class InstallerHandler(Uri? finalUri, Uri? dropped) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
             Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
             {
-                Content = new ByteArrayContent(Installer),
+                Content = request.RequestUri == dropped ? new StreamContent(new DroppedStream()) : new ByteArrayContent(Installer),
                 RequestMessage = new HttpRequestMessage(HttpMethod.Get, finalUri ?? request.RequestUri),
             });
     }
 
-    private MumbleSetupService Setup(Func<string, Task<int>> runner, Uri? finalUri = null, string? sha256 = null, bool installedAfter = false)
+    private sealed class DroppedStream : MemoryStream
+    {
+        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) =>
+            throw new HttpIOException(HttpRequestError.ResponseEnded);
+    }
+
+    private MumbleSetupService Setup(Func<string, Task<int>> runner, Uri? finalUri = null, string? sha256 = null, bool installedAfter = false,
+        Uri? dropped = null)
     {
         var probes = 0;
         return new MumbleSetupService(
-            new HttpClient(new InstallerHandler(finalUri)),
+            new HttpClient(new InstallerHandler(finalUri, dropped)),
             File.Exists,
             path => { _runnerCalled = true; return runner(path); },
             () => probes++ > 0 && installedAfter,
             _directory,
             sha256 ?? Convert.ToHexString(SHA256.HashData(Installer)),
-            [Official]);
+            MumbleSetupService.OfficialInstallerUris);
+    }
+
+    [Fact]
+    public async Task DownloadDroppedMidBodyFallsBackToTheNextSource()
+    {
+        var result = await Setup(_ => Task.FromResult(0), installedAfter: true, dropped: Official).InstallAsync();
+
+        Assert.Equal(MumbleSetupOutcome.Ready, result.Outcome);
+        Assert.True(_runnerCalled);
     }
 
     [Fact]
