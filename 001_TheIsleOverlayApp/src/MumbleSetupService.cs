@@ -136,14 +136,10 @@ public sealed class MumbleSetupService
                     downloaded = true;
                     break;
                 }
-                catch (HttpRequestException exception)
+                catch (Exception exception) when (exception is HttpRequestException or HttpIOException)
                 {
-                    lastDownloadError = exception;
-                }
-                catch (HttpIOException exception)
-                {
-                    // The connection dropped while the body was read: a download error, so the
-                    // next source is tried.
+                    // HttpIOException: the connection dropped while the body was read, so the
+                    // next source is tried too.
                     lastDownloadError = exception;
                 }
                 catch (OperationCanceledException exception)
