@@ -42,13 +42,13 @@ internal static class DalrivikOverlayView
         // The map content is fixed at 360x360, the same as the shell and the starting window size.
         // The image and every layer canvas share this coordinate space before the transform is
         // applied.
-        w.MapContent = DalrivikUi.Connect(w, 8, new Grid { Width = 360, Height = 360, RenderTransform = mapTransform, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top }, nameof(w.MapContent));
+        w.MapContent = DalrivikUi.Connect(w, 8, new Grid { Width = OverlayMapGeometry.Surface, Height = OverlayMapGeometry.Surface, RenderTransform = mapTransform, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top }, nameof(w.MapContent));
         content.Children.Add(w.MapContent);
         w.MapImage = DalrivikUi.Connect(w, 11, new Image { Stretch = Stretch.Uniform }, nameof(w.MapImage));
         RenderOptions.SetBitmapScalingMode(w.MapImage, BitmapScalingMode.HighQuality);
         w.MapContent.Children.Add(w.MapImage);
-        w.MapRegionPath = new Canvas { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, Background = Brushes.Transparent, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
-        w.MapContent.Children.Add(w.MapRegionPath);
+        w.MapHeatCanvas = new Canvas { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, Background = Brushes.Transparent, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+        w.MapContent.Children.Add(w.MapHeatCanvas);
         w.MapZoneCanvas = new Canvas { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, Background = Brushes.Transparent, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
         w.MapContent.Children.Add(w.MapZoneCanvas);
         w.MapLabelCanvas = new Canvas { HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch, Background = Brushes.Transparent, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
@@ -256,8 +256,7 @@ internal static class DalrivikOverlayView
         stack.Children.Add(LegendRow("#E53935", "Khu đông khủng long (5 / 10 / 15+ trong 50 m)", "Dinosaur crowd (5 / 10 / 15+ within 50 m)", heat: true));
         // The legend is not hit-testable, so clicks pass through it to the map. It is bottom-left,
         // with a 56 px bottom margin, and starts collapsed.
-        var panel = new Border { Child = stack, Background = DalrivikUi.Brush("#E0161B1C"), BorderBrush = DalrivikUi.Brush("#52615C"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Padding = new Thickness(10, 8, 10, 8), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(12, 12, 12, 56), IsHitTestVisible = false, Visibility = Visibility.Collapsed, MaxWidth = 300 };
-        return panel;
+        return new Border { Child = stack, Background = DalrivikUi.Brush("#E0161B1C"), BorderBrush = DalrivikUi.Brush("#52615C"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Padding = new Thickness(10, 8, 10, 8), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(12, 12, 12, 56), IsHitTestVisible = false, Visibility = Visibility.Collapsed, MaxWidth = 300 };
     }
 
     private static FrameworkElement LegendRow(string color, string vi, string en, bool heat)

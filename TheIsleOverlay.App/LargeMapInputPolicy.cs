@@ -47,11 +47,11 @@ internal static class LargeMapInputPolicy
     }
 
     /// <summary>
-    /// Mask 0x08000020 is the no-activate and transparent bits; either one blocks interaction.
+    /// Either the no-activate or the transparent bit blocks interaction.
     /// </summary>
     internal static bool NeedsInteractiveStyleRepair(int exStyle)
     {
-        return (exStyle & 0x08000020) != 0;
+        return (exStyle & (OverlayMapNative.WsExNoActivate | OverlayMapNative.WsExTransparent)) != 0;
     }
 
     internal static bool IsCursorConfined(

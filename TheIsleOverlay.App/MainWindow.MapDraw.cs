@@ -139,7 +139,7 @@ public partial class MainWindow
     /// </summary>
     private void DrawRegions()
     {
-        MapRegionPath.Children.Clear();
+        MapHeatCanvas.Children.Clear();
         MapZoneCanvas.Children.Clear();
         MapLabelCanvas.Children.Clear();
         var regions = _mapRegions;
@@ -159,7 +159,7 @@ public partial class MainWindow
                 };
                 Canvas.SetLeft(heat, disc.X);
                 Canvas.SetTop(heat, disc.Y);
-                MapRegionPath.Children.Add(heat);
+                MapHeatCanvas.Children.Add(heat);
             }
         }
         var scale = MapViewScale();
@@ -195,7 +195,7 @@ public partial class MainWindow
             foreach (var label in regions.RegionLabels)
                 MapLabelCanvas.Children.Add(Caption(MapLayerPolicy.LabelText(label, english), OverlayMapGeometry.ToSurface(new MapPoint(label.X, label.Y)), "#F4F8F3"));
         }
-        MapRegionPath.Visibility = MapRegionPath.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        MapHeatCanvas.Visibility = MapHeatCanvas.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         MapZoneCanvas.Visibility = MapZoneCanvas.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         MapLabelCanvas.Visibility = MapLabelCanvas.Children.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }

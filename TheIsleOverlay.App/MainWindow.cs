@@ -44,7 +44,7 @@ public partial class MainWindow : Window, IComponentConnector
     internal Border EditHint = null!;
     internal TextBlock EditHintText = null!;
     // Assigned by the builder directly, not through Connect.
-    internal Canvas MapRegionPath = null!;
+    internal Canvas MapHeatCanvas = null!;
     internal Canvas MapZoneCanvas = null!;
     internal Canvas MapLabelCanvas = null!;
     internal Canvas BossCanvas = null!;

@@ -17,7 +17,7 @@ internal static class MapRegionPolicy
     /// Returns Rect.Empty for non-finite bounds, boxes narrower than 100000 world units on either
     /// axis, a bad surface, or a projection that inverts the box.
     /// </summary>
-    internal static Rect Project(LauncherMapRegion region, double surfaceWidth = 360, double surfaceHeight = 360)
+    internal static Rect Project(LauncherMapRegion region, double surfaceWidth = OverlayMapGeometry.Surface, double surfaceHeight = OverlayMapGeometry.Surface)
     {
         if (!double.IsFinite(region.MinX) || !double.IsFinite(region.MinY)
             || !double.IsFinite(region.MaxX) || !double.IsFinite(region.MaxY)
@@ -30,11 +30,10 @@ internal static class MapRegionPolicy
         var max = GatewayMapProjection.Project(new WorldLocation { X = region.MaxX, Y = region.MaxY });
         // An inverted or collapsed projected box would give a negative or zero size.
         if (max.Left <= min.Left || max.Top <= min.Top) return Rect.Empty;
-        var rectangle = new Rect(
+        return new Rect(
             min.Left * surfaceWidth,
             min.Top * surfaceHeight,
             (max.Left - min.Left) * surfaceWidth,
             (max.Top - min.Top) * surfaceHeight);
-        return rectangle;
     }
 }

@@ -6,11 +6,11 @@ namespace TheIsleOverlay.App;
 internal static class MapZonePolicy
 {
     // World extent used to convert world distances to surface pixels.
-    internal const double MapWorldWidth = 1112000;
+    internal const double MapWorldWidth = GatewayMapProjection.WorldWidth;
     /// <summary>
     /// Width and height differ, so a world distance maps to different pixel lengths per axis.
     /// </summary>
-    internal const double MapWorldHeight = 1116000;
+    internal const double MapWorldHeight = GatewayMapProjection.WorldHeight;
     // Zoom below which a patrol label is shortened to its last word so
     // adjacent beacons do not bury the map.
     internal const double PatrolFullLabelZoom = 2.5;
@@ -54,8 +54,8 @@ internal static class MapZonePolicy
                 : [zone.Kind, ..zone.Kinds.ToArray()])
             : [zone.Kind];
 
-    internal static bool BelongsToLayer(LauncherMapZone zone, string layer) =>
-        AllKinds(zone).Contains(layer);
+    internal static bool BelongsToLayer(LauncherMapZone zone, string kind) =>
+        AllKinds(zone).Contains(kind);
 
     /// <summary>True when any of the zone's kinds is one of the known primary kinds.</summary>
     internal static bool IsPrimeZone(LauncherMapZone zone) =>
@@ -110,8 +110,8 @@ internal static class MapZonePolicy
     {
         if (zone.Polygon is { Count: >= 3 })
         {
-            var area = Centroid(zone.Polygon.Select(p => new Point(p.Left, p.Top)).ToArray());
-            var polygonPoint = new MapPoint(area.X, area.Y);
+            var centroid = Centroid(zone.Polygon.Select(p => new Point(p.Left, p.Top)).ToArray());
+            var polygonPoint = new MapPoint(centroid.X, centroid.Y);
             // A centroid outside the map margin falls through to the world and normalized
             // coordinates.
             if (Inside(polygonPoint)) return polygonPoint;
