@@ -19,7 +19,7 @@ public sealed class BossBarWindow : Window
     /// horizontal padding, and Fill.Width is scaled against it.
     /// </summary>
     internal const double BarWidth = 340;
-    internal TextBlock Title { get; } = new();
+    internal TextBlock TitleText { get; } = new();
     internal TextBlock PercentText { get; } = new();
     internal System.Windows.Controls.Border Fill { get; } = new();
     internal Grid Track { get; } = new();
@@ -51,13 +51,13 @@ public sealed class BossBarWindow : Window
         Focusable = false;
         UseLayoutRounding = true;
 
-        Title.FontSize = 12;
-        Title.FontWeight = FontWeights.SemiBold;
-        Title.Foreground = DalrivikUi.Brush("#F3F6F4");
-        Title.TextTrimming = TextTrimming.CharacterEllipsis;
-        Title.TextWrapping = TextWrapping.NoWrap;
-        Title.HorizontalAlignment = HorizontalAlignment.Left;
-        Title.VerticalAlignment = VerticalAlignment.Center;
+        TitleText.FontSize = 12;
+        TitleText.FontWeight = FontWeights.SemiBold;
+        TitleText.Foreground = DalrivikUi.Brush("#F3F6F4");
+        TitleText.TextTrimming = TextTrimming.CharacterEllipsis;
+        TitleText.TextWrapping = TextWrapping.NoWrap;
+        TitleText.HorizontalAlignment = HorizontalAlignment.Left;
+        TitleText.VerticalAlignment = VerticalAlignment.Center;
         PercentText.FontSize = 12;
         PercentText.FontWeight = FontWeights.Bold;
         PercentText.Foreground = DalrivikUi.Brush(BossRed);
@@ -74,7 +74,7 @@ public sealed class BossBarWindow : Window
         {
             Width = GridLength.Auto
         });
-        header.Children.Add(Title);
+        header.Children.Add(TitleText);
         Grid.SetColumn(PercentText, 1);
         header.Children.Add(PercentText);
 
@@ -126,26 +126,26 @@ public sealed class BossBarWindow : Window
     {
         // Health outside 0–100 is clamped; missing or non-finite health becomes NaN, shown as "--"
         // with an empty fill.
-        var fraction = boss.HealthPercent is { } raw && double.IsFinite(raw)
+        var percent = boss.HealthPercent is { } raw && double.IsFinite(raw)
             ? Math.Clamp(raw, 0, 100)
             : double.NaN;
         var header = Header(boss, distanceMeters);
         // Signature is the header plus health rounded to 0.1, e.g. "BOSS · Rex · 743 m|57.3"; when
         // it matches the last one the UI is left untouched.
-        var signature = header + "|" + (double.IsNaN(fraction)
-            ? "-" : Math.Round(fraction, 1).ToString(CultureInfo.InvariantCulture));
+        var signature = header + "|" + (double.IsNaN(percent)
+            ? "-" : Math.Round(percent, 1).ToString(CultureInfo.InvariantCulture));
         if (signature == _signature)
         {
             return;
         }
 
         _signature = signature;
-        Title.Text = header;
+        TitleText.Text = header;
         // Example: 57.3 % → 318 × 57.3 / 100 ≈ 182.2 px of fill.
-        Fill.Width = double.IsNaN(fraction) ? 0 : InnerWidth * fraction / 100;
-        PercentText.Text = double.IsNaN(fraction)
+        Fill.Width = double.IsNaN(percent) ? 0 : InnerWidth * percent / 100;
+        PercentText.Text = double.IsNaN(percent)
             ? "--"
-            : Math.Round(fraction).ToString("0", CultureInfo.InvariantCulture) + "%";
+            : Math.Round(percent).ToString("0", CultureInfo.InvariantCulture) + "%";
     }
 
     private void ApplyClickThrough()

@@ -202,8 +202,7 @@ internal static class DalrivikHealthView
     private static Border Track(double height, string color, out Border fill)
     {
         fill = new Border { Width = 0, Height = height, HorizontalAlignment = HorizontalAlignment.Left, Background = DalrivikUi.Brush(color), CornerRadius = new CornerRadius(2) };
-        var shell = new Border { Height = height, VerticalAlignment = VerticalAlignment.Center, Background = DalrivikUi.Brush("#35403F"), CornerRadius = new CornerRadius(2), ClipToBounds = true, Child = fill };
-        return shell;
+        return new Border { Height = height, VerticalAlignment = VerticalAlignment.Center, Background = DalrivikUi.Brush("#35403F"), CornerRadius = new CornerRadius(2), ClipToBounds = true, Child = fill };
     }
 
     /// <summary>

@@ -28,8 +28,8 @@ internal static class DalrivikVoiceView
         content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(4) });
         content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(32) });
         content.ColumnDefinitions.Add(new ColumnDefinition());
-        var escutPart = new Border { Width = 3, Height = 20, Background = DalrivikUi.Brush("#B4C0BB"), CornerRadius = new CornerRadius(1), VerticalAlignment = VerticalAlignment.Center };
-        content.Children.Add(escutPart);
+        var statusLight = new Border { Width = 3, Height = 20, Background = DalrivikUi.Brush("#B4C0BB"), CornerRadius = new CornerRadius(1), VerticalAlignment = VerticalAlignment.Center };
+        content.Children.Add(statusLight);
         var glyph = DalrivikUi.Icon("voice", 17, "#B4C0BB");
         glyph.Name = "VoiceGlyph";
         Grid.SetColumn(glyph, 1);
@@ -54,8 +54,7 @@ internal static class DalrivikVoiceView
         root.Children.Add(capsule);
         // Registering names in a scope on the root lets FindName resolve them, since the tree is
         // built in code.
-        var scope = new System.Windows.NameScope();
-        System.Windows.NameScope.SetNameScope(root, scope);
+        System.Windows.NameScope.SetNameScope(root, new System.Windows.NameScope());
         root.RegisterName(capsule.Name, capsule);
         root.RegisterName(glyph.Name, glyph);
         root.RegisterName(status.Name, status);
@@ -63,12 +62,12 @@ internal static class DalrivikVoiceView
         window.VoiceGlyph = glyph;
         window.VoiceStatusText = status;
         // The thin bar at the left edge serves as the status light.
-        window.StatusLight = escutPart;
+        window.StatusLight = statusLight;
         // These collapsed shapes exist only so Connect receives a target for ids 2 to 5.
-        var unusedAzimuth = new Path { Visibility = Visibility.Collapsed };
-        var unusedSpeaking = new Path { Visibility = Visibility.Collapsed };
-        var unusedSun = new Polygon { Visibility = Visibility.Collapsed };
-        var unusedMoon = new Polygon { Visibility = Visibility.Collapsed };
+        var azimuth = new Path { Visibility = Visibility.Collapsed };
+        var micIcon = new Path { Visibility = Visibility.Collapsed };
+        var outerHex = new Polygon { Visibility = Visibility.Collapsed };
+        var innerHex = new Polygon { Visibility = Visibility.Collapsed };
         var resize = DalrivikHudChrome.ResizeHandle();
         Grid.SetRow(resize, 1);
         // The handle shares row 1 with the capsule, so the raised z-index keeps it on top and
@@ -80,10 +79,10 @@ internal static class DalrivikVoiceView
         // IComponentConnector.Connect expects; reordering or renumbering rebinds fields and
         // handlers to the wrong elements.
         Connect(window, 1, root);
-        Connect(window, 2, unusedSun);
-        Connect(window, 3, unusedMoon);
-        Connect(window, 4, unusedAzimuth);
-        Connect(window, 5, unusedSpeaking);
+        Connect(window, 2, outerHex);
+        Connect(window, 3, innerHex);
+        Connect(window, 4, azimuth);
+        Connect(window, 5, micIcon);
         Connect(window, 6, resize);
         Connect(window, 7, header);
         Connect(window, 8, drag);

@@ -68,12 +68,12 @@ internal sealed class HealthHudVitalsPolicy
 
         // Local data is shown only outside distrust and either after validation or when there is
         // no server anchor to check it against.
-        if (localPercents is { } local_ && now >= _distrustUntil && (_validated || !anchorReady))
+        if (localPercents is { } percents && now >= _distrustUntil && (_validated || !anchorReady))
         {
             // Missing local growth falls back to server growth, or to NaN without a server.
-            double growth = double.IsFinite(local_.growth) ? local_.growth
+            double growth = double.IsFinite(percents.growth) ? percents.growth
                 : trusted is not null ? ToPercent(trusted.Growth) : double.NaN;
-            return new HealthHudReading(trusted?.Species, growth, local_.health, local_.stamina, local_.hunger, local_.thirst, LocalSource);
+            return new HealthHudReading(trusted?.Species, growth, percents.health, percents.stamina, percents.hunger, percents.thirst, LocalSource);
         }
         return trusted is null ? null : new HealthHudReading(
             trusted.Species,

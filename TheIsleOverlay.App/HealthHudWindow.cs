@@ -103,7 +103,7 @@ public partial class HealthHudWindow : Window
     {
         var species = string.IsNullOrWhiteSpace(reading.Species) ? DalrivikUi.String("Khủng long", "Dinosaur") : ShortSpecies(reading.Species);
         UpdateValues(species, reading.Growth, reading.Health, reading.Stamina, reading.Hunger, reading.Thirst);
-        HudSurface.ToolTip = reading.Source == "local_packets"
+        HudSurface.ToolTip = reading.Source == HealthHudVitalsPolicy.LocalSource
             ? DalrivikUi.String("Dữ liệu trực tiếp từ game", "Live data from the game")
             : DalrivikUi.String("Dữ liệu từ máy chủ Dalrivik Arena", "Data from the Dalrivik Arena server");
     }

@@ -13,8 +13,7 @@ namespace TheIsleOverlay.App;
 /// Transparent <see cref="ILocalMovementSource"/> pass-through that captures the newest
 /// <b>precise</b> reader-sourced own-dino vital sample (health/stamina/o2/food/water) as every
 /// observation flows through <see cref="LocalVitalsTap.WatchAsync"/>, alongside (not replacing) the
-/// vitals widget's published-snapshot path (see <see cref="App.App"/> <c>LocalPlayer_PropertyChanged</c>).
-/// Used only by <see cref="ArenaOwnVitalsProbe"/> as one of its two parallel reads; everything else in
+/// server's vitals. Used only by <see cref="HealthHudFeed"/>, which weighs it against them; everything else in
 /// the overlay continues to flow through the plain <see cref="ILocalMovementSource.WatchAsync"/>
 /// contract unchanged.
 /// </summary>
