@@ -30,10 +30,10 @@ public sealed class MumbleLinkPublisher : IDisposable
     private readonly MemoryMappedViewAccessor _view;
     private readonly Timer _timer;
     /// <summary>
-    /// 5460 bytes matches the mapped view size; the whole buffer is copied into the map on every
+    /// MumbleLinkFrame.Size bytes matches the mapped view size; the whole buffer is copied into the map on every
     /// write.
     /// </summary>
-    private readonly byte[] _frame = new byte[5460];
+    private readonly byte[] _frame = new byte[MumbleLinkFrame.Size];
     private readonly object _gate = new();
     private readonly MumblePositionContinuity _continuity = new();
     internal static readonly TimeSpan LivePositionFreshness = TimeSpan.FromSeconds(3);
@@ -55,11 +55,11 @@ public sealed class MumbleLinkPublisher : IDisposable
         _contextKey = NormalizeContextKey(contextKey);
         _map = MemoryMappedFile.CreateOrOpen(
             mapName,
-            5460,
+            MumbleLinkFrame.Size,
             MemoryMappedFileAccess.ReadWrite);
         _view = _map.CreateViewAccessor(
             0,
-            5460,
+            MumbleLinkFrame.Size,
             MemoryMappedFileAccess.Write);
         _timer = new Timer(
             WriteCurrentFrame,

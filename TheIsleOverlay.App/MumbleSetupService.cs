@@ -412,7 +412,7 @@ public sealed class MumbleSetupService
 
     private static HttpClient CreateHttpClient()
     {
-        var client = new HttpClient(new HttpClientHandler
+        return new HttpClient(new HttpClientHandler
         {
             AllowAutoRedirect = true,
             MaxAutomaticRedirections = 5,
@@ -422,7 +422,6 @@ public sealed class MumbleSetupService
             // without caller cancellation.
             Timeout = TimeSpan.FromMinutes(5),
         };
-        return client;
     }
 
     internal static void TryDeleteInstaller(string installerPath)

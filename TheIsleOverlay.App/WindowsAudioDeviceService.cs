@@ -229,10 +229,10 @@ public static class WindowsAudioDeviceService
         // Prefer the LocalAppData location; fall back to the roaming location
         // when only that one already holds a settings file instead of
         // creating a second copy.
-        var actualLocalAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var knownFolderPath = Path.Combine(actualLocalAppData, "Mumble", "Mumble", "mumble_settings.json");
-        var redirectedLocalAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        var legacyPath = Path.Combine(redirectedLocalAppData, "Mumble", "Mumble", "mumble_settings.json");
+        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var knownFolderPath = Path.Combine(localAppData, "Mumble", "Mumble", "mumble_settings.json");
+        var roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var legacyPath = Path.Combine(roamingAppData, "Mumble", "Mumble", "mumble_settings.json");
         var candidates = new[] { knownFolderPath, legacyPath }
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
@@ -330,9 +330,9 @@ public static class WindowsAudioDeviceService
         // method.
         foreach (var entry in plugins.ToArray())
         {
-            if (entry.Value is not JsonObject enabledPlugin)
+            if (entry.Value is not JsonObject plugin)
                 continue;
-            if (enabledPlugin["path"] is not JsonValue pathValue ||
+            if (plugin["path"] is not JsonValue pathValue ||
                 !pathValue.TryGetValue<string>(out var pluginPath))
             {
                 continue;
@@ -344,7 +344,7 @@ public static class WindowsAudioDeviceService
             {
                 // Disable the old positional-only DLL instead of deleting a file
                 // another tool might still own.
-                changed |= Set(enabledPlugin, "enabled", false);
+                changed |= Set(plugin, "enabled", false);
                 continue;
             }
             if (!fileName.Equals("link.dll", StringComparison.OrdinalIgnoreCase))
@@ -355,13 +355,13 @@ public static class WindowsAudioDeviceService
             // so exactly one Link plugin supplies positional data.
             var isLauncherLink = PathsEqual(pluginPath, linkPath) && !foundLauncherLink;
             foundLauncherLink |= isLauncherLink;
-            changed |= Set(enabledPlugin, "enabled", isLauncherLink);
-            changed |= Set(enabledPlugin, "positional_data_enabled", isLauncherLink);
+            changed |= Set(plugin, "enabled", isLauncherLink);
+            changed |= Set(plugin, "positional_data_enabled", isLauncherLink);
             // The launcher's Link plugin is not allowed to monitor the keyboard.
             if (isLauncherLink)
             {
-                changed |= Set(enabledPlugin, "keyboard_monitoring_allowed", false);
-                changed |= Set(enabledPlugin, "path", linkPath);
+                changed |= Set(plugin, "keyboard_monitoring_allowed", false);
+                changed |= Set(plugin, "path", linkPath);
             }
         }
         if (!foundLauncherLink)
@@ -462,7 +462,7 @@ public static class WindowsAudioDeviceService
         return added;
     }
 
-    private static bool Set<T>(JsonObject value, string name, T desired)
+    private static bool Set<T>(JsonObject parent, string name, T desired)
     {
         var replacement = JsonValue.Create(desired);
         // Only doubles get a tolerance check: 100.0 read back from disk as 100.00000001 counts as
@@ -470,26 +470,26 @@ public static class WindowsAudioDeviceService
         // types fall through to an exact DeepEquals.
         if (desired is double)
         {
-            var desiredNumber = Convert.ToDouble((object?)desired, System.Globalization.CultureInfo.InvariantCulture);
-            var currentNumber = value[name] is JsonValue currentValue &&
+            var desiredNumber = Convert.ToDouble(desired, System.Globalization.CultureInfo.InvariantCulture);
+            var currentNumber = parent[name] is JsonValue currentValue &&
                 currentValue.TryGetValue<double>(out var parsed) ? parsed : (double?)null;
             if (currentNumber.HasValue && Math.Abs(currentNumber.Value - desiredNumber) < 0.0001)
                 return false;
         }
         // Returning false when the stored node already matches is what lets every caller skip
         // saving, and lets HasLauncherSettings treat "no change" as "already configured".
-        if (JsonNode.DeepEquals(value[name], replacement))
+        if (JsonNode.DeepEquals(parent[name], replacement))
             return false;
-        value[name] = replacement;
+        parent[name] = replacement;
         return true;
     }
 
-    private static bool SetOptionalDefaultNumber(JsonObject value, string name, double desired)
+    private static bool SetOptionalDefaultNumber(JsonObject parent, string name, double desired)
     {
         // A missing key is left absent; only an existing value is reset.
-        if (value[name] is null)
+        if (parent[name] is null)
             return false;
-        return Set(value, name, desired);
+        return Set(parent, name, desired);
     }
 
     private static bool IsMumbleClientRunning()
