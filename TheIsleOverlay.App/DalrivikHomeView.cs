@@ -95,12 +95,12 @@ internal static class DalrivikHomeView
         w.EnglishLanguageButton.Margin = new Thickness(3, 0, 12, 0);
         // This connect call passes no field name, so the button is not kept in any field on the
         // window.
-        var minimize = DalrivikUi.Connect(w, 7, DalrivikUi.IconButton("minus", "Thu nhỏ", "Minimize"), null!);
+        var minimize = DalrivikUi.Connect(w, 7, DalrivikUi.IconButton("minus", "Thu nhỏ", "Minimize"), null);
         var maximize = DalrivikUi.IconButton("resize", "Phóng to / khôi phục", "Maximize / Restore");
         // Toggles between maximized and normal. A minimized window goes to maximized.
         maximize.Click += (_, _) => w.WindowState = w.WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
         maximize.Margin = new Thickness(4, 0, 0, 0);
-        var close = DalrivikUi.Connect(w, 8, DalrivikUi.IconButton("close", "Đóng", "Close"), null!);
+        var close = DalrivikUi.Connect(w, 8, DalrivikUi.IconButton("close", "Đóng", "Close"), null);
         close.Margin = new Thickness(4, 0, 12, 0);
         var windowControls = DalrivikUi.Row(sidebarAvatar, sidebarIdentity, w.VietnameseLanguageButton, w.EnglishLanguageButton, minimize, maximize, close);
         windowControls.VerticalAlignment = VerticalAlignment.Center;
@@ -119,7 +119,7 @@ internal static class DalrivikHomeView
         var navMap = new Dictionary<string, System.Windows.Controls.Button>();
         // Each tuple is (page key, Vietnamese label, English label, icon, connect id). The page
         // key must match the strings passed to SetNavigation.
-        foreach (var item in new[]
+        foreach (var (page, vi, en, icon, connectionId) in new[]
         {
             ("Map", "Trạm HUD", "HUD Station", "map", 10),
             ("Team", "Đồng đội", "Team", "team", 11),
@@ -129,9 +129,9 @@ internal static class DalrivikHomeView
         })
         {
             // The element name is "Nav" plus the page key, for example "NavMap".
-            var button = DalrivikUi.Connect(w, item.Item5, DalrivikUi.Button(item.Item2, item.Item3, item.Item4), "Nav" + item.Item1);
+            var button = DalrivikUi.Connect(w, connectionId, DalrivikUi.Button(vi, en, icon), "Nav" + page);
             // Tag carries the page key so one handler can tell which tab was clicked.
-            button.Tag = item.Item1;
+            button.Tag = page;
             button.Margin = new Thickness(0, 8, 8, 8);
             button.Padding = new Thickness(14, 6, 14, 6);
             button.MinHeight = 36;
@@ -139,13 +139,13 @@ internal static class DalrivikHomeView
             navButtons.Children.Add(button);
             // The indexer overwrites, so a repeated key would keep only the last button. The first
             // one would stay on screen but get no highlight.
-            navMap[item.Item1] = button;
+            navMap[page] = button;
         }
         // Registered before SetNavigation runs at the end of Build. Until then SetNavigation does
         // nothing.
         Navigation.Add(w, navMap);
         nav.Children.Add(navButtons);
-        var discordLink = DalrivikUi.Connect(w, 17, DalrivikUi.IconButton("link", "Discord", "Discord"), null!);
+        var discordLink = DalrivikUi.Connect(w, 17, DalrivikUi.IconButton("link", "Discord", "Discord"), null);
         discordLink.Background = Brushes.Transparent;
         discordLink.BorderThickness = new Thickness(0);
         discordLink.VerticalAlignment = VerticalAlignment.Center;
@@ -335,7 +335,7 @@ internal static class DalrivikHomeView
         // The placeholder sits over the password box. Code elsewhere has to hide it once text is
         // entered.
         users.Children.Add(PasswordField(w.TeamPasswordInput, w.TeamPasswordPlaceholder));
-        var join = DalrivikUi.Connect(w, 43, DalrivikUi.Button("Vào đội", "Join Team", "join", true), null!);
+        var join = DalrivikUi.Connect(w, 43, DalrivikUi.Button("Vào đội", "Join Team", "join", true), null);
         join.Margin = new Thickness(0, 10, 0, 0);
         users.Children.Add(join);
         users.Children.Add(DalrivikUi.Line());
@@ -355,7 +355,7 @@ internal static class DalrivikHomeView
         pane.Children.Add(w.ShowTeammatesOnMinimapCheck);
         pane.Children.Add(DalrivikUi.Line());
         w.CreatedTeamCodeText = DalrivikUi.Connect(w, 49, DalrivikUi.Dynamic(22, "#16845C"), nameof(w.CreatedTeamCodeText));
-        var copy = DalrivikUi.Connect(w, 50, DalrivikUi.IconButton("copy", "Sao chép mã đội", "Copy Team Code"), null!);
+        var copy = DalrivikUi.Connect(w, 50, DalrivikUi.IconButton("copy", "Sao chép mã đội", "Copy Team Code"), null);
         var code = new DockPanel();
         // A DockPanel's last child fills the space left over. The docked copy button must be added
         // before the code text.
@@ -489,8 +489,8 @@ internal static class DalrivikHomeView
         // collapsed.
         w.LanguageWelcomeOverlay = DalrivikUi.Connect(w, 76, new Grid { Background = DalrivikUi.Brush("#A6172A21"), Visibility = Visibility.Collapsed }, nameof(w.LanguageWelcomeOverlay));
         // Tags "vi"/"en" match the title bar language buttons, so one handler can read either.
-        var vi = DalrivikUi.Connect(w, 77, DalrivikUi.Button("Tiếng Việt", "Tiếng Việt", null, true), null!); vi.Tag = "vi";
-        var en = DalrivikUi.Connect(w, 78, DalrivikUi.Button("English", "English"), null!); en.Tag = "en"; en.Margin = new Thickness(8, 0, 0, 0);
+        var vi = DalrivikUi.Connect(w, 77, DalrivikUi.Button("Tiếng Việt", "Tiếng Việt", null, true), null); vi.Tag = "vi";
+        var en = DalrivikUi.Connect(w, 78, DalrivikUi.Button("English", "English"), null); en.Tag = "en"; en.Margin = new Thickness(8, 0, 0, 0);
         var languageTitle = DalrivikUi.Text("Ngôn ngữ", "Language", 22, "#1C3028", FontWeights.SemiBold);
         languageTitle.Margin = new Thickness(0, 0, 0, 24);
         var languagePanel = DalrivikUi.Stack(languageTitle, DalrivikUi.Row(vi, en));

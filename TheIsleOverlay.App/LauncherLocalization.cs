@@ -106,7 +106,7 @@ public static class LauncherLocalization
         // The reverse lookup scans the dictionary values linearly and takes the first key whose
         // English text equals the trimmed value. If several Vietnamese keys share one English
         // value, the first one found wins.
-        var pair = English.FirstOrDefault(pair => pair.Value == core);
+        var pair = English.FirstOrDefault(entry => entry.Value == core);
         // With no match, FirstOrDefault yields a pair with a null Key, and the original value is
         // returned unchanged without branding. On a match, only the trimmed core is replaced, so
         // surrounding whitespace stays.

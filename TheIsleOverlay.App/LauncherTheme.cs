@@ -426,9 +426,9 @@ internal static class LauncherTheme
             border.BorderThickness = new Thickness(1);
             border.CornerRadius = new CornerRadius(10);
         }
-        else if (panel is Panel wp)
+        else if (panel is Panel container)
         {
-            wp.Background = Brush("#E614231F");
+            container.Background = Brush("#E614231F");
         }
     }
 
@@ -437,8 +437,7 @@ internal static class LauncherTheme
     {
         // The visited set is needed because one node can be reached through both the visual and
         // logical trees, and would otherwise be styled twice.
-        var visited = new HashSet<DependencyObject>();
-        return Walk(root, visited);
+        return Walk(root, new HashSet<DependencyObject>());
 
         static IEnumerable<DependencyObject> Walk(DependencyObject root, HashSet<DependencyObject> visited)
         {

@@ -491,26 +491,19 @@ public sealed class PlatformClient : IDisposable, ILauncherSecurityTransport
         // The report is normalised before its fields are copied and signed, so the signature
         // covers the same values that are sent.
         report = LauncherSecuritySigning.Normalize(report);
-        var detectedProcess = report.DetectedProcess;
-        var sha256 = report.Sha256;
-        var domain = report.Domain;
-        var processPath = report.ProcessPath;
-        var launcherVersion = report.LauncherVersion;
-        var detectionType = report.DetectionType;
-        var reason = report.Reason;
         var signature = LauncherSecuritySigning.Sign(report, _securityKeys);
         var (document, statusCode) = await SendSecurityReportAsync(new
         {
             sessionId = report.SessionId,
             nonce = report.Nonce,
             sequence = report.Sequence,
-            detectedProcess,
-            sha256,
-            domain,
-            processPath,
-            launcherVersion,
-            detectionType,
-            reason,
+            detectedProcess = report.DetectedProcess,
+            sha256 = report.Sha256,
+            domain = report.Domain,
+            processPath = report.ProcessPath,
+            launcherVersion = report.LauncherVersion,
+            detectionType = report.DetectionType,
+            reason = report.Reason,
             proofSignature = signature,
             module = report.Module
         }, cancellationToken).ConfigureAwait(false);
@@ -609,14 +602,14 @@ public sealed class PlatformClient : IDisposable, ILauncherSecurityTransport
             : default;
         // Telemetry counts as fresh only when the state is "live" and the server marks it fresh.
         var fresh = state == "live" && BoolValue(telemetry, "fresh") == true;
-        var audioAvailable = BoolValue(voice, "available") == true;
-        // An absent "allowed" flag does not block the overlay; only an explicit false does.
-        var overlayEnabled = audioAvailable && fresh && BoolValue(voice, "allowed") != false;
+        var voiceAvailable = BoolValue(voice, "available") == true;
+        // An absent "allowed" flag does not block voice; only an explicit false does.
+        var voiceAllowed = voiceAvailable && fresh && BoolValue(voice, "allowed") != false;
         return new LauncherHudState(
             state,
             fresh,
-            audioAvailable,
-            overlayEnabled,
+            voiceAvailable,
+            voiceAllowed,
             StringValue(voice, "reason"),
             NumberValue(voice, "radiusMeters") ?? 100d);
     }

@@ -21,21 +21,20 @@ public static class Program
         }
         // One mutex name per launcher role (lobby vs in-game HUD).
         bool overlayStartup = args.Any(argument => argument.Equals("--overlay", StringComparison.OrdinalIgnoreCase));
-        string? authorizationForMutexOwner = args.FirstOrDefault(argument => argument.StartsWith("juraarena://", StringComparison.OrdinalIgnoreCase));
+        string? authorizationUri = args.FirstOrDefault(argument => argument.StartsWith("juraarena://", StringComparison.OrdinalIgnoreCase));
         // Lobby and overlay use separate mutex names, so one of each may run at the same time.
-        string startupOverlayMutexName = overlayStartup ? "Local\\VNArenaLauncher.Overlay" : "Local\\VNArenaLauncher.Home";
-        bool startedProcess;
-        using Mutex singleInstance = new(true, startupOverlayMutexName, out startedProcess);
+        string mutexName = overlayStartup ? "Local\\VNArenaLauncher.Overlay" : "Local\\VNArenaLauncher.Home";
+        using Mutex singleInstance = new(true, mutexName, out bool ownsMutex);
         // A second copy of the same role owns nothing, so it must not build the app or start a
         // broker.
-        if (!startedProcess)
+        if (!ownsMutex)
         {
             // The second UI role exits, but a protocol authorization must still reach the primary broker.
-            if (!string.IsNullOrWhiteSpace(authorizationForMutexOwner)) AuthBroker.ForwardToPrimary(authorizationForMutexOwner);
+            if (!string.IsNullOrWhiteSpace(authorizationUri)) AuthBroker.ForwardToPrimary(authorizationUri);
             return;
         }
         // Always true here, since the false case returned above.
-        if (startedProcess)
+        if (ownsMutex)
         {
             App app = new();
             if (!overlayStartup)
@@ -43,7 +42,7 @@ public static class Program
                 app.AuthBroker = new AuthBroker();
                 // Holding the Home mutex is not enough; if another broker is already primary this
                 // copy quits before showing any window.
-                if (!app.AuthBroker.TryBecomePrimary(authorizationForMutexOwner)) return;
+                if (!app.AuthBroker.TryBecomePrimary(authorizationUri)) return;
                 app.AuthBroker.Start();
             }
             app.OverlayParentProcessId = ReadParentProcessId(args);
