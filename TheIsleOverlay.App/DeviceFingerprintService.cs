@@ -73,11 +73,11 @@ public static class DeviceFingerprintService
         catch { return string.Empty; }
     }
 
-    private static string QueryWmi(string scope, string property, string? where = null)
+    private static string QueryWmi(string className, string property, string? where = null)
     {
         try
         {
-            string query = $"SELECT {property} FROM {scope}{(where is null ? string.Empty : " WHERE " + where)}";
+            string query = $"SELECT {property} FROM {className}{(where is null ? string.Empty : " WHERE " + where)}";
             using var searcher = new System.Management.ManagementObjectSearcher(query);
             var values = new List<string>();
             foreach (System.Management.ManagementObject entry in searcher.Get())

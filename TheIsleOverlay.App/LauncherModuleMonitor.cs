@@ -11,7 +11,7 @@ internal sealed class LauncherModuleMonitor:ILauncherModuleMonitor{internal cons
  /// Acknowledgements for modules no longer loaded are dropped, so a module that reappears is
  /// reported again. At most 64 matches are returned.
  /// </summary>
- public ModuleScan Scan(string[] names,string[] hashes,CancellationToken cancellationToken){if(names.Length+hashes.Length==0)return new ModuleScan(true,[]);string p=string.Join("|",names)+":"+string.Join("|",hashes);if(_policy!=p){Reset();_policy=p;}if(_lastScan==0||Stopwatch.GetElapsedTime(_lastScan).TotalSeconds>=30){try{_snapshot=_collect(cancellationToken);}catch(OperationCanceledException){throw;}catch{_snapshot=new(false,[]);}_lastScan=Stopwatch.GetTimestamp();HashSet<string> current=_snapshot.Modules.Select(Key).ToHashSet(StringComparer.OrdinalIgnoreCase);_acknowledged.RemoveWhere(key=>!current.Contains(key));}return new(_snapshot.Complete,_snapshot.Modules.Where(module=>!_acknowledged.Contains(Key(module))&&Matches(module,names,hashes)).Take(64).ToArray());}
+ public ModuleScan Scan(string[] names,string[] hashes,CancellationToken cancellationToken){if(names.Length+hashes.Length==0)return new ModuleScan(true,[]);string policy=string.Join("|",names)+":"+string.Join("|",hashes);if(_policy!=policy){Reset();_policy=policy;}if(_lastScan==0||Stopwatch.GetElapsedTime(_lastScan).TotalSeconds>=30){try{_snapshot=_collect(cancellationToken);}catch(OperationCanceledException){throw;}catch{_snapshot=new(false,[]);}_lastScan=Stopwatch.GetTimestamp();HashSet<string> current=_snapshot.Modules.Select(Key).ToHashSet(StringComparer.OrdinalIgnoreCase);_acknowledged.RemoveWhere(key=>!current.Contains(key));}return new(_snapshot.Complete,_snapshot.Modules.Where(module=>!_acknowledged.Contains(Key(module))&&Matches(module,names,hashes)).Take(64).ToArray());}
  /// <summary>
  /// A module matches only inside the target client, by file name or, when a hash exists, by
  /// SHA-256, both case-insensitive.
@@ -23,7 +23,7 @@ internal sealed class LauncherModuleMonitor:ILauncherModuleMonitor{internal cons
  /// Process id plus start time keeps a reused pid from inheriting acknowledgements; path and hash
  /// make a replaced file count as new.
  /// </summary>
- static string Key(LoadedModuleEvidence m)=>$"{m.TargetPid}:{m.TargetStartedAt}:{m.Path}:{m.Sha256}";
+ static string Key(LoadedModuleEvidence module)=>$"{module.TargetPid}:{module.TargetStartedAt}:{module.Path}:{module.Sha256}";
  static string Timestamp(DateTime date)=>date.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'",System.Globalization.CultureInfo.InvariantCulture);
  /// <summary>
  /// The scan is marked incomplete whenever any process or module is skipped: unreadable image path,

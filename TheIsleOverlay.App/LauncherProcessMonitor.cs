@@ -84,19 +84,19 @@ internal sealed class LauncherProcessMonitor : ILauncherProcessMonitor
     internal static string? ReadProcessImagePath(int processId)
     {
         if (!OperatingSystem.IsWindows()) return null;
-        var process = OpenProcess(QueryLimitedInformation, false, processId);
-        if (process == IntPtr.Zero) return null;
+        var handle = OpenProcess(QueryLimitedInformation, false, processId);
+        if (handle == IntPtr.Zero) return null;
         try
         {
             var buffer = new StringBuilder(32768);
             var length = buffer.Capacity;
-            return QueryFullProcessImageName(process, 0, buffer, ref length) && length > 0
+            return QueryFullProcessImageName(handle, 0, buffer, ref length) && length > 0
                 ? buffer.ToString(0, length)
                 : null;
         }
         finally
         {
-            CloseHandle(process);
+            CloseHandle(handle);
         }
     }
 

@@ -66,9 +66,9 @@ internal sealed class LauncherSecurityKeyStore
     {
         var material = GetOrCreate();
         // The key is parsed again from DER on every call; only the encoded bytes are cached.
-        var prk = (Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters)Org.BouncyCastle.Security.PrivateKeyFactory.CreateKey(material.PrivateKeyDer);
+        var privateKey = (Org.BouncyCastle.Crypto.Parameters.Ed25519PrivateKeyParameters)Org.BouncyCastle.Security.PrivateKeyFactory.CreateKey(material.PrivateKeyDer);
         var signer = new Org.BouncyCastle.Crypto.Signers.Ed25519Signer();
-        signer.Init(true, prk);
+        signer.Init(true, privateKey);
         var buffer = payload.ToArray();
         signer.BlockUpdate(buffer, 0, buffer.Length);
         return signer.GenerateSignature();

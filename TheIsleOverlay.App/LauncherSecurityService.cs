@@ -4,7 +4,7 @@ namespace TheIsleOverlay.App;
 internal sealed partial class LauncherSecurityService : IDisposable
 {
     private const int SessionRenewalSeconds = 30;
-    private readonly ILauncherProcessMonitor _monitor;
+    private readonly ILauncherProcessMonitor _processes;
     private readonly ILauncherDomainMonitor _domains;
     private readonly ILauncherArtifactMonitor _artifacts;
     private readonly ILauncherModuleMonitor _modules;
@@ -32,11 +32,11 @@ internal sealed partial class LauncherSecurityService : IDisposable
     {
         _transport = transport;
         _hudGuard = hudGuard;
-        _monitor = monitor ?? new LauncherProcessMonitor();
+        _processes = monitor ?? new LauncherProcessMonitor();
         _domains = domains ?? new LauncherDomainMonitor(null, null, null);
         _artifacts = artifacts ?? new LauncherArtifactMonitor(null);
         _modules = modules ?? new LauncherModuleMonitor(null);
-        _monitor.Changed += ScheduleFlush;
+        _processes.Changed += ScheduleFlush;
         _domains.Changed += ScheduleFlush;
         if (_hudGuard is not null)
             _hudGuard.Changed += ScheduleFlush;
@@ -46,7 +46,7 @@ internal sealed partial class LauncherSecurityService : IDisposable
     {
         // Start runs once; later calls return without starting monitors or a second loop.
         if (Interlocked.Exchange(ref _started, 1) != 0) return;
-        _monitor.Start();
+        _processes.Start();
         _domains.Start();
         ScheduleFlush();
         _ = RunAsync();
@@ -112,7 +112,7 @@ internal sealed partial class LauncherSecurityService : IDisposable
         // The sequence advances only on a confirmed ack, so a failed send reuses the same number
         // on retry.
         AdvanceSequence(pending.Report);
-        if (pending.Process is not null) _monitor.Acknowledge(new[] { pending.Process });
+        if (pending.Process is not null) _processes.Acknowledge(new[] { pending.Process });
         if (pending.Domain is not null) _domains.Acknowledge(new[] { pending.Domain });
         if (pending.Artifact is not null) _artifacts.Acknowledge(new[] { pending.Artifact });
         if (pending.Report.Module is not null) _modules.Acknowledge(pending.Report.Module);
@@ -124,7 +124,7 @@ internal sealed partial class LauncherSecurityService : IDisposable
     }
 
     private LauncherSecurityReport NewReport(
-        string process,
+        string processName,
         string sha256,
         string domain,
         string path,
@@ -136,7 +136,7 @@ internal sealed partial class LauncherSecurityService : IDisposable
             _session.SessionId,
             _session.Nonce,
             _session.NextSequence,
-            process,
+            processName,
             sha256,
             domain,
             path,
@@ -203,13 +203,13 @@ internal sealed partial class LauncherSecurityService : IDisposable
 
     public void Dispose()
     {
-        _monitor.Changed -= ScheduleFlush;
+        _processes.Changed -= ScheduleFlush;
         _domains.Changed -= ScheduleFlush;
         if (_hudGuard is not null)
             _hudGuard.Changed -= ScheduleFlush;
         // Handlers are detached before cancelling so no event schedules a flush during shutdown.
         _stop.Cancel();
-        _monitor.Dispose();
+        _processes.Dispose();
         _domains.Dispose();
         _artifacts.Dispose();
     }

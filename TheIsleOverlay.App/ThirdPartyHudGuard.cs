@@ -17,8 +17,8 @@ internal sealed class ThirdPartyHudGuard : IDisposable
     /// only after this long; capture libraries loaded later are still seen.
     /// </summary>
     private static readonly TimeSpan ModuleRecheck = TimeSpan.FromSeconds(30);
-    private const int ExtendedStyle = -20;
-    private const int Cloaked = 14;
+    private const int GwlExStyle = -20;
+    private const int DwmwaCloaked = 14;
     private readonly object _gate = new();
     private readonly ExecutableIdentityInspector _inspector = new();
     private readonly Dictionary<string, HudGuardSignal> _active = new(StringComparer.Ordinal);
@@ -215,10 +215,10 @@ internal sealed class ThirdPartyHudGuard : IDisposable
                 if (processId == game.Id || processId == self.ProcessId || !byId.TryGetValue(processId, out var owner))
                     continue;
                 if (!GetWindowRect(window, out var bounds)) continue;
-                var cloaked = DwmGetWindowAttribute(window, Cloaked, out var cloakedValue, sizeof(int)) == 0 && cloakedValue != 0;
+                var cloaked = DwmGetWindowAttribute(window, DwmwaCloaked, out var cloakedValue, sizeof(int)) == 0 && cloakedValue != 0;
                 if (!ThirdPartyHudPolicy.IsOverlayCandidate(
                         owner.ProcessName,
-                        GetWindowLong(window, ExtendedStyle),
+                        GetWindowLong(window, GwlExStyle),
                         IsWindowVisible(window),
                         cloaked,
                         IsIconic(window),
