@@ -42,7 +42,7 @@ internal sealed class ExecutableIdentityInspector
             // The stream is rewound so the trust check reads from the start after hashing consumed
             // it.
             stream.Position = 0;
-            ValueTuple<string, string?> trust = WindowsExecutableTrust.Verify(path, stream);
+            var (signature, signer) = WindowsExecutableTrust.Verify(path, stream);
             file.Refresh();
             // If size or times changed during hashing, the hash may not match the signature, so
             // nothing is cached or returned.
@@ -57,7 +57,7 @@ internal sealed class ExecutableIdentityInspector
             }
             catch { }
             var metadata = new ExecutableFileMetadata(DateTimeOffset.UtcNow, new DateTimeOffset(file.CreationTimeUtc), new DateTimeOffset(file.LastWriteTimeUtc), file.Length, version, description);
-            var identity = new ExecutableIdentity(hash, trust.Item1, trust.Item2, metadata);
+            var identity = new ExecutableIdentity(hash, signature, signer, metadata);
             // The whole cache is dropped at 2048 entries to bound memory; there is no per-entry
             // eviction.
             if (_cache.Count >= 2048) _cache.Clear();
