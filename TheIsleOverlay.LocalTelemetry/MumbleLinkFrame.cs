@@ -75,9 +75,9 @@ public static class MumbleLinkFrame
         var observedHeading = (mapHeadingDegrees - 90.0) * Math.PI / 180.0;
         // For example, heading 90 gives 0 rad and front (0, 0, 1), which is along world X. Heading
         // 180 gives (1, 0, 0), which is along world Y. Front always stays horizontal.
-        var front_mx = (float)Math.Sin(observedHeading);
-        var front_my = (float)Math.Cos(observedHeading);
-        WriteVector(buffer, AvatarFrontOffset, front_mx, 0, front_my);
+        var frontX = (float)Math.Sin(observedHeading);
+        var frontZ = (float)Math.Cos(observedHeading);
+        WriteVector(buffer, AvatarFrontOffset, frontX, 0, frontZ);
         WriteVector(buffer, AvatarTopOffset, 0, 1, 0);
         WriteUtf16(buffer, NameOffset, 256, "NorveVioLauncher");
 

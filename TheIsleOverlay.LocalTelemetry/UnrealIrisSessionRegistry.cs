@@ -24,10 +24,10 @@ internal sealed class UnrealIrisSessionRegistry
 
             // Blank texts are skipped above, so they never erase a known name; a repeated token
             // keeps the newest text.
-            _tokenTexts[export.Token] = export.Text!;
+            _tokenTexts[export.Token] = export.Text;
             if (export.OwnerHandle is { } ownerHandle)
             {
-                labels.Add((ResolveActorHandle(ownerHandle), export.Text!));
+                labels.Add((ResolveActorHandle(ownerHandle), export.Text));
             }
         }
 
@@ -46,7 +46,7 @@ internal sealed class UnrealIrisSessionRegistry
             var actorHandle = ResolveActorHandle(reference.OwnerHandle);
             if (!string.IsNullOrWhiteSpace(path))
             {
-                labels.Add((actorHandle, path!));
+                labels.Add((actorHandle, path));
             }
 
             // This is computed before the skip below. A reference counts as owned when its outer
@@ -113,7 +113,7 @@ internal sealed class UnrealIrisSessionRegistry
     private static bool IsMovementComponentPath(string? path)
     {
         return !string.IsNullOrWhiteSpace(path) &&
-               (path!.Contains("CharacterMovement", StringComparison.OrdinalIgnoreCase) ||
+               (path.Contains("CharacterMovement", StringComparison.OrdinalIgnoreCase) ||
                 path.Contains("MovementComponent", StringComparison.OrdinalIgnoreCase));
     }
 }
